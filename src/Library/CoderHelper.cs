@@ -1,0 +1,9 @@
+/*
+ * Declares a public helper class that has no members.
+ */
+namespace SimpleCore.Library
+{
+    public class CoderHelper
+    {
+    }
+}
