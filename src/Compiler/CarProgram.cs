@@ -15,6 +15,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Diagnostics;
 using System.Threading.Tasks;
 using FundamentalLib;
 using SimpleCore;
@@ -467,7 +468,7 @@ namespace SimpleCore.Compiler
                     lock( TrafficControl.syncTrafficSequence ) {
                         forecasting = TrafficControl.ForecastTraffic( car, si, name, this,
                             () => (pendings, si + segs.Length),
-                            (cid) => aomap[ cid ], hijackMode: true );
+                            (cid) => aomap[ cid ], isHijack: true );
                     }
                     forecasting.Wait();
                 } catch( AggregateException tex ) {
@@ -526,7 +527,7 @@ namespace SimpleCore.Compiler
                     car.AppendDebug( $"Hijacker {name}({id}) set trap for {car.name}({car.id}) @ {si1}", "S" );
 
                     lock( hlsLock ) {
-                        hijackingList = hijackingList.Concat( (this, si1) ).ToArray();
+                        hijackingList = hijackingList.Append( (this, si1) ).ToArray();
                     }
 
                     car.escapePlan = escapePlan;

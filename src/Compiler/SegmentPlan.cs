@@ -32,7 +32,7 @@ using SimpleCore.Scenes;
 using SimpleCore.Traffic;
 
 using static SimpleCore.Extras.EnvelopEngine;
-using static SimpleCore.Library.SimpleLib;
+using static SimpleCore.SimpleLib;
 using static SimpleCore.Library.Diagnosis;
 
 #endregion
@@ -41,6 +41,9 @@ namespace SimpleCore.Compiler;
 
 public class SegmentPlan : Prop
 {
+    /// <summary>Traits a plan can carry; none is defined yet.</summary>
+    public class Traits { }
+
     /// <summary>
     /// Track coders paired with their priority. GetScript sorts them highest priority first and
     /// stops at the first one that returns true for a track.

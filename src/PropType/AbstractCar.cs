@@ -215,7 +215,7 @@ namespace SimpleCore.PropType
                 if (_letgo)
                 {
                     AppendDebug($"set letgo", "S");
-                    Diagnosis.Post($"car {id} let go", tag: "TrafficControl", isError: true);
+                    Diagnosis.Post($"car {id} let go", tag: "TrafficControl");
                 }
             }
         }

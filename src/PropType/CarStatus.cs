@@ -23,7 +23,7 @@ namespace SimpleCore.PropType
         public Dictionary<string, string> enums = new Dictionary<string, string>();
         public CarUsage usage = new CarUsage();
         [JsonIgnore]
-        public PropType.ProgramQueue programs = new PropType.ProgramQueue();
+        public ProgramQueue programs = new ProgramQueue();
         public int[] holdingLocks = Array.Empty<int>();
         public int[] pendingLocks = Array.Empty<int>();
         public int[] seqScope = Array.Empty<int>();

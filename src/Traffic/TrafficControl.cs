@@ -12,7 +12,7 @@
 using MoreLinq;
 using SimpleCore.Compiler;
 using SimpleCore.Extras;
-using SimpleCore.Extras.EnvelopEngine;
+using static SimpleCore.Extras.EnvelopEngine;
 using SimpleCore.Library;
 using SimpleCore.PropType;
 using System;
@@ -25,6 +25,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using LibExtensions = SimpleCore.Library.Extensions;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace SimpleCore.Traffic
 {
@@ -985,7 +986,7 @@ namespace SimpleCore.Traffic
                             lockingSite.status.owner = car.id;
                             car.status.aquiringLock = -1;
                             car.status.latestLock = segDst;
-                            car.status.holdingLocks = MoreEnumerable.Concat(car.status.holdingLocks, lockingSite.id).ToArray();
+                            car.status.holdingLocks = MoreEnumerable.Append(car.status.holdingLocks, lockingSite.id).ToArray();
                             car.status.barrier = car.status.barrier.Select(p => p - 1).ToArray();
                             car.status.pendingLocks = car.status.pendingLocks.Skip(1).ToArray();
                             car.status.seqPtr++;
@@ -1296,7 +1297,7 @@ namespace SimpleCore.Traffic
             int ci = 1;
             bool needPush = false;
             var pushedH = new HashSet<AbstractCar>();
-            var checkingCars = Scene.currentScene.Cars.Values.Shuffle().ToArray();
+            var checkingCars = MoreEnumerable.Shuffle(Scene.currentScene.Cars.Values).ToArray();
             int fpush = 999999;
             var stuck = new Dictionary<int, bool>();
             var pushci = new Dictionary<int, int>();
