@@ -12,7 +12,7 @@ namespace SimpleCore.Compiler {
         public SegmentPlan plan;
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    [AttributeUsage(AttributeTargets.Method)]
     public class CoderMethod : System.Attribute {
         public int priority;
     }

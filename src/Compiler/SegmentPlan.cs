@@ -331,7 +331,7 @@ public class SegmentPlan : Prop
             }
             else
             {
-                var allmethod = type.GetMethods();
+                var allmethod = type.GetMethods().Where(static m => m.GetCustomAttributes<CoderMethod>().Any());
 
                 foreach (var m in allmethod)
                 {
@@ -340,7 +340,7 @@ public class SegmentPlan : Prop
                     var param = m.GetParameters();
 
                     // Parameter count decides the role: four-parameter methods become track coders
-                    // and three-parameter methods become site coders. Methods with any other count
+                    // and two-parameter methods become site coders. Methods with any other count
                     // are skipped. The reflected call's result is cast to bool, so coder methods
                     // must return bool.
                     switch (param.Length)
@@ -362,7 +362,7 @@ public class SegmentPlan : Prop
                                 break;
                             }
 
-                        case 3:
+                        case 2:
 
                             {
                                 SiteCoderList.Add(
