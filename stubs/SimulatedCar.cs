@@ -33,8 +33,15 @@ namespace SimpleCore.Simulation
             Interlocked.Increment(ref keepAlives);
         }
 
+        /// <summary>Stops the car where it is: a move still waiting for its lock gives up.</summary>
+        public override void ForceStop()
+        {
+            agv.stopped = true;
+        }
+
         public override Task actualSendScript(string script)
         {
+            agv.stopped = false;
             return Task.Run(() => SelfEvaluating(agv, script));
         }
 
@@ -87,6 +94,7 @@ namespace SimpleCore.Simulation
         public int retryIntervalMs = 20;
         /// <summary>Time a move takes, during which the car holds both ends of the track.</summary>
         public int travelMs = 300;
+        public volatile bool stopped;
 
         public override bool TryLock(int siteID) => TrafficControl.TryLock(usingCar, siteID);
 
@@ -96,7 +104,11 @@ namespace SimpleCore.Simulation
         public void Go(double srcX, double srcY, int srcId, double dstX, double dstY, int dstId, int trackId, int speed)
         {
             while (!TryLock(dstId))
+            {
+                if (stopped)
+                    throw new OperationCanceledException($"car {usingCar.id} stopped before {dstId}");
                 Thread.Sleep(retryIntervalMs);
+            }
             Thread.Sleep(travelMs);
             var th = (float)(Math.Atan2(dstY - srcY, dstX - srcX) / Math.PI * 180);
             usingCar._latestPose = new CarPose { x = (float)dstX, y = (float)dstY, th = th };

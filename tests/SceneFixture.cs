@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using SimpleCore;
 using SimpleCore.PropType;
 using SimpleCore.Simulation;
@@ -15,6 +16,8 @@ namespace SimpleCore.Tests
         /// <summary>Clears the scene, adds sites (id, x, y) and tracks (id, siteA, siteB), and refreshes traffic control.</summary>
         public static void Build((int id, float x, float y)[] sites, (int id, int a, int b)[] tracks)
         {
+            // ProgramQueue's watcher is async void, and xunit's context would hold each test until it ends.
+            SynchronizationContext.SetSynchronizationContext(null);
             foreach (var car in SimpleLib.GetAllCars())
                 car.NoSchedule();
             SimpleLib.Clear();

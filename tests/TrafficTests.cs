@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using SimpleCore.Compiler;
+using SimpleCore.PropType;
+using SimpleCore.Simulation;
+using SimpleCore.Traffic;
+using Xunit;
+
+namespace SimpleCore.Tests
+{
+    public class TrafficTests
+    {
+        static CarProgram Compile(AbstractCar car, int to)
+        {
+            var plan = new SegmentPlan { usingCar = car };
+            plan.FindRoute(SimpleLib.GetSite(car.status.holdingLocks.Last()), SimpleLib.GetSite(to));
+            return plan.Compile($"{car.name}-to-{to}");
+        }
+
+        static void WaitFor(Func<bool> condition, int ms = 10000)
+        {
+            Assert.True(SpinWait.SpinUntil(condition, ms), "condition not reached in time");
+        }
+
+        [Fact]
+        public void CrossingCars_NeverHoldOneSite_AndBothArrive()
+        {
+            SceneFixture.Cross();
+            var a = SceneFixture.Car(101, 1);
+            var b = SceneFixture.Car(102, 4);
+            var shared = new List<int>();
+            TrafficControl.TrafficControlEvent check = (car, site) =>
+            {
+                if (SimpleLib.GetAllCars().Any(c => c != car && c.status.holdingLocks.Contains(site)))
+                    lock (shared) shared.Add(site);
+            };
+            TrafficControl.OnLockAcquired += check;
+            try
+            {
+                Assert.True(Task.WaitAll(new[] { Compile(a, 3).Queue(), Compile(b, 5).Queue() }, 20000));
+            }
+            finally
+            {
+                TrafficControl.OnLockAcquired -= check;
+            }
+            Assert.Empty(shared);
+            Assert.Equal(new[] { 3 }, a.status.holdingLocks);
+            Assert.Equal(new[] { 5 }, b.status.holdingLocks);
+            Assert.Empty(SimpleLib.SanityCheckAll());
+        }
+
+        [Fact]
+        public void TrafficReset_IsRefusedWhereAnotherCarIsOrWillBe()
+        {
+            SceneFixture.Cross();
+            var a = SceneFixture.Car(101, 1);
+            Assert.Contains("already locks", Assert.ThrowsAny<Exception>(() => SceneFixture.Car(102, 1)).Message);
+            // Site 3 lies on car A's forecast route.
+            Compile(a, 3);
+            Assert.Contains("will locks", Assert.ThrowsAny<Exception>(() => SceneFixture.Car(103, 3)).Message);
+            SimpleLib.GetSite(5).fields["disabled"] = "";
+            Assert.Contains("unavailable site", Assert.ThrowsAny<Exception>(() => SceneFixture.Car(104, 5)).Message);
+            SceneFixture.Car(105, 4);
+        }
+
+        [Fact]
+        public void Forecast_RefusesARouteThatMeetsAnotherCarHeadOn_AndRollsBack()
+        {
+            SceneFixture.Build(new[] { (1, 0f, 0f), (2, 4000f, 0f), (3, 8000f, 0f) }, new[] { (11, 1, 2), (12, 2, 3) });
+            var a = SceneFixture.Car(101, 1);
+            SceneFixture.Car(102, 3);
+            var plan = new SegmentPlan { usingCar = a, segments = new() { SimpleLib.GetSite(1), SimpleLib.GetTrack(11), SimpleLib.GetSite(2), SimpleLib.GetTrack(12), SimpleLib.GetSite(3) } };
+            var ex = Assert.ThrowsAny<Exception>(() => plan.Compile("head-on"));
+            Assert.Contains("conflict with 102", ex.InnerException?.Message ?? ex.Message);
+            Assert.Empty(a.status.pendingLocks);
+        }
+
+        [Fact]
+        public void Deadlock_IsReported_AndTearingDownOneCarLetsTheOtherGo()
+        {
+            // Two separate lines; the host's car-body check blocks any lock while another car holds a site.
+            SceneFixture.Build(new[] { (1, 0f, 0f), (2, 4000f, 0f), (4, 0f, 9000f), (5, 4000f, 9000f) }, new[] { (11, 1, 2), (13, 4, 5) });
+            Scene.conf.useCarBodyEnvelope = true;
+            var a = SceneFixture.Car(101, 1);
+            var b = SceneFixture.Car(102, 4);
+            AbstractCar[] reported = null;
+            TrafficControl.CarBodyEnvelopeBlockCallback blocks = (car, site, other) => other.status.holdingLocks.Length > 0;
+            TrafficControl.TrafficProblemEvent onDeadLock = cars => { reported = cars; cars.First(c => c == a).Teardown(); };
+            TrafficControl.CarBodyEnvelopeBlocks = blocks;
+            TrafficControl.OnDeadLock += onDeadLock;
+            try
+            {
+                var runA = Compile(a, 2).Queue();
+                var runB = Compile(b, 5).Queue();
+                Assert.True(runB.Wait(20000));
+                Assert.Equal(new[] { 101, 102 }, reported.Select(c => c.id).OrderBy(id => id));
+                Assert.Empty(a.status.holdingLocks);
+                Assert.Equal(-1, SimpleLib.GetSite(1).status.owner);
+                Assert.Equal(new[] { 5 }, b.status.holdingLocks);
+            }
+            finally
+            {
+                TrafficControl.CarBodyEnvelopeBlocks = null;
+                TrafficControl.OnDeadLock -= onDeadLock;
+            }
+        }
+
+        [Fact]
+        public void Teardown_DropsTheLocksOfACarThatIsWaiting()
+        {
+            SceneFixture.Cross();
+            var a = SceneFixture.Car(101, 1);
+            var run = Compile(a, 3).Queue();
+            SimpleLib.GetSite(3).fields["disabled"] = "";
+            WaitFor(() => a.status.holdingLocks.SequenceEqual(new[] { 2 }) && a.status.TCStat.Contains("not lockable"));
+            a.Teardown();
+            Assert.Empty(a.status.holdingLocks);
+            Assert.Empty(a.status.pendingLocks);
+            Assert.Equal(-1, SimpleLib.GetSite(2).status.owner);
+            SceneFixture.Car(102, 2);
+        }
+
+#pragma warning disable CS0618 // AwaitOnSite and TriggerOnSite are marked for deprecation but still run
+        [Fact]
+        public void Program_AwaitsOnASiteUntilLetGo_AndTriggersOnReachingOne()
+        {
+            SceneFixture.Cross();
+            var a = SceneFixture.Car(101, 1);
+            CarProgram.LetGo letGo = null;
+            var reached3 = new TaskCompletionSource();
+            var program = Compile(a, 3).AwaitOnSite(2, go => letGo = go).TriggerOnSite(3, () => reached3.SetResult());
+            var run = program.Queue();
+            WaitFor(() => letGo != null);
+            Thread.Sleep(500);
+            Assert.Equal(CarProgram.StatusEnum.Awaiting, program.status.state);
+            Assert.DoesNotContain(3, a.status.holdingLocks);
+            letGo();
+            Assert.True(run.Wait(10000));
+            Assert.True(reached3.Task.Wait(1000));
+            Assert.Equal(new[] { 3 }, a.status.holdingLocks);
+        }
+#pragma warning restore CS0618
+
+        [Fact]
+        public void Programs_MustBeForecastBeforeQueued_AndOneAtATimeBeforeQueued()
+        {
+            SceneFixture.Cross();
+            var a = SceneFixture.Car(101, 1);
+            var plan = new SegmentPlan { usingCar = a };
+            plan.FindRoute(SimpleLib.GetSite(1), SimpleLib.GetSite(2));
+            var unforecast = plan.Compile("unforecast", forecast: false);
+            Action queue = () => unforecast.Queue();
+            Assert.ThrowsAny<Exception>(queue);
+            Compile(a, 3);
+            var next = new SegmentPlan { usingCar = a };
+            next.FindRoute(SimpleLib.GetSite(3), SimpleLib.GetSite(4));
+            Assert.ThrowsAny<Exception>(() => next.Compile("second"));
+        }
+    }
+}
