@@ -1,0 +1,63 @@
+using System;
+using System.Linq;
+using System.Threading;
+using SimpleCore.Compiler;
+using SimpleCore.PropType;
+using Xunit;
+
+namespace SimpleCore.Tests
+{
+    public class EnvelopeTests
+    {
+        static CarProgram Compile(AbstractCar car, int from, int to)
+        {
+            var plan = new SegmentPlan { usingCar = car };
+            plan.FindRoute(SimpleLib.GetSite(from), SimpleLib.GetSite(to));
+            return plan.Compile($"{car.name}-to-{to}");
+        }
+
+        [Fact]
+        public void Envelopes_KeepOverlappingFootprintsApart_AndLetDistantOnesPass()
+        {
+            // S2 lies within a car length of S1; S3 and S4 are far away.
+            SceneFixture.Build(new[] { (1, 0f, 0f), (2, 700f, 0f), (3, 5000f, 0f), (4, 10000f, 0f) }, new[] { (11, 1, 2), (12, 2, 3), (13, 3, 4) });
+            Scene.conf.useEnvelope = true;
+            var a = SceneFixture.Car(101, 1);
+            Assert.Contains("envelope confliction", Assert.ThrowsAny<Exception>(() => SceneFixture.Car(102, 2)).Message);
+            var b = SceneFixture.Car(103, 4);
+            Assert.ThrowsAny<Exception>(() => Compile(b, 4, 2));
+            var run = Compile(b, 4, 3).Queue();
+            Assert.NotEmpty(b.envelops);
+            Assert.True(run.Wait(10000));
+            Assert.Equal(new[] { 3 }, b.status.holdingLocks);
+        }
+
+        [Fact]
+        public void Reachability_ACarWaitsForARequiredState_UntilItIsAdded()
+        {
+            SceneFixture.Build(new[] { (1, 0f, 0f), (2, 4000f, 0f), (3, 8000f, 0f) }, new[] { (11, 1, 2), (12, 2, 3) });
+            Scene.conf.useReachability = true;
+            SimpleLib.GetSite(3).fields["requires"] = "door";
+            var a = SceneFixture.Car(101, 1);
+            var run = Compile(a, 1, 3).Queue();
+            Assert.False(run.Wait(2000));
+            Assert.Equal(new[] { 2 }, a.status.holdingLocks);
+            Assert.Contains("Require:door", a.status.TCStat);
+            Scene.AddReachabilityState("door");
+            Assert.True(run.Wait(5000));
+            Assert.Equal(new[] { 3 }, a.status.holdingLocks);
+        }
+
+        [Fact]
+        public void Reachability_AStateDeclaredOnTheRouteLetsTheCarThrough()
+        {
+            SceneFixture.Build(new[] { (1, 0f, 0f), (2, 4000f, 0f), (3, 8000f, 0f) }, new[] { (11, 1, 2), (12, 2, 3) });
+            Scene.conf.useReachability = true;
+            SimpleLib.GetSite(2).fields["declares"] = "door";
+            SimpleLib.GetSite(3).fields["requires"] = "door";
+            var a = SceneFixture.Car(101, 1);
+            Assert.True(Compile(a, 1, 3).Queue().Wait(5000));
+            Assert.True(Scene.TestReachabilityState("door"));
+        }
+    }
+}
