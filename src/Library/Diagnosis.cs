@@ -278,9 +278,9 @@ namespace SimpleCore.Library
 
         /// <summary>
         /// Removes a keyed notice by moving the last list entry into its slot and fixing that
-        /// entry's index, so removing A from [A,B,C] leaves [C,B] with C at 0. The removed notice
-        /// gets its tag prefixed to its content and is pushed onto the stack, where it stays
-        /// visible.
+        /// entry's index, so removing A from [A,B,C] leaves [C,B] with C at 0, while removing C just
+        /// drops it. The removed notice gets its tag prefixed to its content and is pushed onto the
+        /// stack, where it stays visible.
         /// </summary>
         public static void DePost(string tag)
         {
@@ -291,7 +291,7 @@ namespace SimpleCore.Library
                     diags.Remove(tag);
                     DiagnosisItem diag = diagsLs[i];
                     diag.content = diag.tag + "> " + diag.content;
-                    if (diagsLs.Count > 1)
+                    if (i < diagsLs.Count - 1)
                     {
                         diagsLs[i] = diagsLs.Last();
                         diagsLs.RemoveAt(diagsLs.Count - 1);
@@ -299,7 +299,7 @@ namespace SimpleCore.Library
                     }
                     else
                     {
-                        diagsLs.Clear();
+                        diagsLs.RemoveAt(i);
                     }
                     q.Push(diag);
                 }
