@@ -1,21 +1,10 @@
 using System;
-using System.Linq;
-using System.Threading;
-using SimpleCore.Compiler;
-using SimpleCore.PropType;
 using Xunit;
 
 namespace SimpleCore.Tests
 {
     public class EnvelopeTests
     {
-        static CarProgram Compile(AbstractCar car, int from, int to)
-        {
-            var plan = new SegmentPlan { usingCar = car };
-            plan.FindRoute(SimpleLib.GetSite(from), SimpleLib.GetSite(to));
-            return plan.Compile($"{car.name}-to-{to}");
-        }
-
         [Fact]
         public void Envelopes_KeepOverlappingFootprintsApart_AndLetDistantOnesPass()
         {
@@ -25,8 +14,8 @@ namespace SimpleCore.Tests
             var a = SceneFixture.Car(101, 1);
             Assert.Contains("envelope confliction", Assert.ThrowsAny<Exception>(() => SceneFixture.Car(102, 2)).Message);
             var b = SceneFixture.Car(103, 4);
-            Assert.ThrowsAny<Exception>(() => Compile(b, 4, 2));
-            var run = Compile(b, 4, 3).Queue();
+            Assert.ThrowsAny<Exception>(() => SceneFixture.Compile(b, 2));
+            var run = SceneFixture.Compile(b, 3).Queue();
             Assert.NotEmpty(b.envelops);
             Assert.True(run.Wait(10000));
             Assert.Equal(new[] { 3 }, b.status.holdingLocks);
@@ -39,7 +28,7 @@ namespace SimpleCore.Tests
             Scene.conf.useReachability = true;
             SimpleLib.GetSite(3).fields["requires"] = "door";
             var a = SceneFixture.Car(101, 1);
-            var run = Compile(a, 1, 3).Queue();
+            var run = SceneFixture.Compile(a, 3).Queue();
             Assert.False(run.Wait(2000));
             Assert.Equal(new[] { 2 }, a.status.holdingLocks);
             Assert.Contains("Require:door", a.status.TCStat);
@@ -56,7 +45,7 @@ namespace SimpleCore.Tests
             SimpleLib.GetSite(2).fields["declares"] = "door";
             SimpleLib.GetSite(3).fields["requires"] = "door";
             var a = SceneFixture.Car(101, 1);
-            Assert.True(Compile(a, 1, 3).Queue().Wait(5000));
+            Assert.True(SceneFixture.Compile(a, 3).Queue().Wait(5000));
             Assert.True(Scene.TestReachabilityState("door"));
         }
     }

@@ -12,13 +12,6 @@ namespace SimpleCore.Tests
 
     public class RouteTests
     {
-        static SegmentPlan Plan(SimulatedCar car, int from, int to)
-        {
-            var plan = new SegmentPlan { usingCar = car };
-            plan.FindRoute(SimpleLib.GetSite(from), SimpleLib.GetSite(to));
-            return plan;
-        }
-
         [Fact]
         public void FindRoute_TakesTheCheapestRoute_AndFailsWhereNoTrackLeads()
         {
@@ -32,7 +25,7 @@ namespace SimpleCore.Tests
             Assert.Equal(new[] { 1, 11, 2, 12, 3 }, plan.segments.Select(s => s.id));
             Assert.Equal(8000, price, 1);
 
-            Assert.Throws<SegmentPlan.RouteNotFoundException>(() => Plan(car, 1, 7));
+            Assert.Throws<SegmentPlan.RouteNotFoundException>(() => SceneFixture.Plan(car, 1, 7));
         }
 
         [Fact]
@@ -41,7 +34,7 @@ namespace SimpleCore.Tests
             SceneFixture.Cross();
             SimpleLib.GetSite(2).fields["codePass_11_to_12"] = "pass()";
             var car = SceneFixture.Car(101, 1);
-            var program = Plan(car, 1, 3).Compile("p", forecast: false);
+            var program = SceneFixture.Plan(car, 1, 3).Compile("p", forecast: false);
             Assert.Equal(new[] { "", "agv.Go(0,0,1,4000,0,2,11,-1);", "agv.Wait();pass();", "agv.Go(4000,0,2,8000,0,3,12,-1);", "" },
                 program.script.Split("\r\n"));
             Assert.Equal(CarProgram.StatusEnum.Programming, program.status.state);
@@ -60,7 +53,7 @@ namespace SimpleCore.Tests
             var car = new MarkingCar { id = 102, name = "marking" };
             SimpleLib.SetCar(car);
             car.TrafficReset(SimpleLib.GetSite(1));
-            var lines = Plan(car, 1, 3).Compile("p", forecast: false).script.Split("\r\n");
+            var lines = SceneFixture.Plan(car, 1, 3).Compile("p", forecast: false).script.Split("\r\n");
             Assert.Equal("/*first 2*/agv.Queue(()=>{},()=>{q()});", lines[2]);
             Assert.Equal("agv.Nop(2,3,12);", lines[3]);
         }
@@ -70,8 +63,7 @@ namespace SimpleCore.Tests
         {
             SceneFixture.Cross();
             var car = SceneFixture.Car(101, 1);
-            var plan = new SegmentPlan { usingCar = car };
-            plan.FindRoute(SimpleLib.GetSite(1), SimpleLib.GetSite(3));
+            var plan = SceneFixture.Plan(car, 1, 3);
             plan.SetCoderSet(typeof(EndMarker));
             var lines = plan.Compile("p", forecast: false).script.Split("\r\n");
             Assert.Equal("end(3);", lines[4]);

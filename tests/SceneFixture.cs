@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading;
 using SimpleCore;
+using SimpleCore.Compiler;
 using SimpleCore.PropType;
 using SimpleCore.Simulation;
 using SimpleCore.Traffic;
@@ -36,6 +37,17 @@ namespace SimpleCore.Tests
             car.TrafficReset(SimpleLib.GetSite(site));
             return car;
         }
+
+        public static SegmentPlan Plan(AbstractCar car, int from, int to)
+        {
+            var plan = new SegmentPlan { usingCar = car };
+            plan.FindRoute(SimpleLib.GetSite(from), SimpleLib.GetSite(to));
+            return plan;
+        }
+
+        /// <summary>Compiles, with its forecast, a route from the site the car last locked to the given one.</summary>
+        public static CarProgram Compile(AbstractCar car, int to) =>
+            Plan(car, car.status.holdingLocks.Last(), to).Compile($"{car.name}-to-{to}");
 
         /// <summary>S1(0,0) - S2(4000,0) - S3(8000,0), S2 - S4(4000,4000), S2 - S5(4000,-4000).</summary>
         public static void Cross() => Build(

@@ -13,13 +13,6 @@ namespace SimpleCore.Tests
 {
     public class TrafficTests
     {
-        static CarProgram Compile(AbstractCar car, int to)
-        {
-            var plan = new SegmentPlan { usingCar = car };
-            plan.FindRoute(SimpleLib.GetSite(car.status.holdingLocks.Last()), SimpleLib.GetSite(to));
-            return plan.Compile($"{car.name}-to-{to}");
-        }
-
         static void WaitFor(Func<bool> condition, int ms = 10000)
         {
             Assert.True(SpinWait.SpinUntil(condition, ms), "condition not reached in time");
@@ -40,7 +33,7 @@ namespace SimpleCore.Tests
             TrafficControl.OnLockAcquired += check;
             try
             {
-                Assert.True(Task.WaitAll(new[] { Compile(a, 3).Queue(), Compile(b, 5).Queue() }, 20000));
+                Assert.True(Task.WaitAll(new[] { SceneFixture.Compile(a, 3).Queue(), SceneFixture.Compile(b, 5).Queue() }, 20000));
             }
             finally
             {
@@ -59,7 +52,7 @@ namespace SimpleCore.Tests
             var a = SceneFixture.Car(101, 1);
             Assert.Contains("already locks", Assert.ThrowsAny<Exception>(() => SceneFixture.Car(102, 1)).Message);
             // Site 3 lies on car A's forecast route.
-            Compile(a, 3);
+            SceneFixture.Compile(a, 3);
             Assert.Contains("will locks", Assert.ThrowsAny<Exception>(() => SceneFixture.Car(103, 3)).Message);
             SimpleLib.GetSite(5).fields["disabled"] = "";
             Assert.Contains("unavailable site", Assert.ThrowsAny<Exception>(() => SceneFixture.Car(104, 5)).Message);
@@ -93,8 +86,8 @@ namespace SimpleCore.Tests
             TrafficControl.OnDeadLock += onDeadLock;
             try
             {
-                var runA = Compile(a, 2).Queue();
-                var runB = Compile(b, 5).Queue();
+                var runA = SceneFixture.Compile(a, 2).Queue();
+                var runB = SceneFixture.Compile(b, 5).Queue();
                 Assert.True(runB.Wait(20000));
                 Assert.Equal(new[] { 101, 102 }, reported.Select(c => c.id).OrderBy(id => id));
                 Assert.Empty(a.status.holdingLocks);
@@ -113,7 +106,7 @@ namespace SimpleCore.Tests
         {
             SceneFixture.Cross();
             var a = SceneFixture.Car(101, 1);
-            var run = Compile(a, 3).Queue();
+            var run = SceneFixture.Compile(a, 3).Queue();
             SimpleLib.GetSite(3).fields["disabled"] = "";
             WaitFor(() => a.status.holdingLocks.SequenceEqual(new[] { 2 }) && a.status.TCStat.Contains("not lockable"));
             a.Teardown();
@@ -131,7 +124,7 @@ namespace SimpleCore.Tests
             var a = SceneFixture.Car(101, 1);
             CarProgram.LetGo letGo = null;
             var reached3 = new TaskCompletionSource();
-            var program = Compile(a, 3).AwaitOnSite(2, go => letGo = go).TriggerOnSite(3, () => reached3.SetResult());
+            var program = SceneFixture.Compile(a, 3).AwaitOnSite(2, go => letGo = go).TriggerOnSite(3, () => reached3.SetResult());
             var run = program.Queue();
             WaitFor(() => letGo != null);
             Thread.Sleep(500);
@@ -149,14 +142,11 @@ namespace SimpleCore.Tests
         {
             SceneFixture.Cross();
             var a = SceneFixture.Car(101, 1);
-            var plan = new SegmentPlan { usingCar = a };
-            plan.FindRoute(SimpleLib.GetSite(1), SimpleLib.GetSite(2));
-            var unforecast = plan.Compile("unforecast", forecast: false);
+            var unforecast = SceneFixture.Plan(a, 1, 2).Compile("unforecast", forecast: false);
             Action queue = () => unforecast.Queue();
             Assert.ThrowsAny<Exception>(queue);
-            Compile(a, 3);
-            var next = new SegmentPlan { usingCar = a };
-            next.FindRoute(SimpleLib.GetSite(3), SimpleLib.GetSite(4));
+            SceneFixture.Compile(a, 3);
+            var next = SceneFixture.Plan(a, 3, 4);
             Assert.ThrowsAny<Exception>(() => next.Compile("second"));
         }
     }
