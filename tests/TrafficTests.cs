@@ -116,7 +116,7 @@ namespace SimpleCore.Tests
             SceneFixture.Car(102, 2);
         }
 
-#pragma warning disable CS0618 // AwaitOnSite and TriggerOnSite are marked for deprecation but still run
+#pragma warning disable CS0612 // AwaitOnSite and TriggerOnSite are marked for deprecation but still run
         [Fact]
         public void Program_AwaitsOnASiteUntilLetGo_AndTriggersOnReachingOne()
         {
@@ -135,7 +135,7 @@ namespace SimpleCore.Tests
             Assert.True(reached3.Task.Wait(1000));
             Assert.Equal(new[] { 3 }, a.status.holdingLocks);
         }
-#pragma warning restore CS0618
+#pragma warning restore CS0612
 
         [Fact]
         public void Programs_MustBeForecastBeforeQueued_AndOneAtATimeBeforeQueued()
