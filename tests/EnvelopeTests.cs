@@ -22,6 +22,18 @@ namespace SimpleCore.Tests
         }
 
         [Fact]
+        public void Envelopes_OfAProgramOfTwoPlans_CoverBoth_SoOtherCarsCanForecast()
+        {
+            SceneFixture.Build(new[] { (1, 0f, 0f), (2, 4000f, 0f), (3, 8000f, 0f), (4, 0f, 9000f), (5, 4000f, 9000f) },
+                new[] { (11, 1, 2), (12, 2, 3), (13, 4, 5) });
+            Scene.conf.useEnvelope = true;
+            var a = SceneFixture.Car(101, 1);
+            var b = SceneFixture.Car(102, 4);
+            SceneFixture.Plan(a, 1, 2).Compile("first", forecast: false).Append(SceneFixture.Plan(a, 2, 3), go => go()).Forecast();
+            Assert.True(SceneFixture.Compile(b, 5).Queue().Wait(10000));
+        }
+
+        [Fact]
         public void Reachability_ACarWaitsForARequiredState_UntilItIsAdded()
         {
             SceneFixture.Build(new[] { (1, 0f, 0f), (2, 4000f, 0f), (3, 8000f, 0f) }, new[] { (11, 1, 2), (12, 2, 3) });
