@@ -102,6 +102,21 @@ namespace SimpleCore.Tests
         }
 
         [Fact]
+        public void AutoEscape_MovesAnIdleCarOffTheRoute_OfACarLetGo()
+        {
+            SceneFixture.Cross();
+            Scene.conf.Auto_Escape = true;
+            var idle = new SimulatedCar { id = 102, name = "car102" };
+            SimpleLib.SetCar(idle);
+            idle.TrafficReset(SimpleLib.GetSite(2), escape: SceneFixture.Plan(idle, 2, 4));
+            var a = SceneFixture.Car(101, 1);
+            a.letgo = true;
+            Assert.True(SceneFixture.Compile(a, 3).Queue().Wait(20000));
+            Assert.Equal(new[] { 3 }, a.status.holdingLocks);
+            Assert.Equal(new[] { 4 }, idle.status.holdingLocks);
+        }
+
+        [Fact]
         public void Teardown_DropsTheLocksOfACarThatIsWaiting()
         {
             SceneFixture.Cross();

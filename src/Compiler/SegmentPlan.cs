@@ -1081,8 +1081,9 @@ public class SegmentPlan : Prop
             throw new("Using car is not assigned!");
         }
 
-        // While auto escaping, only the car's escape plan may be forecast.
-        if (usingCar.status.auto_escape && this != usingCar.escapePlan)
+        // While auto escaping, only a program of the car's escape plan may be forecast; this plan
+        // is the merge of the program's plans.
+        if (usingCar.status.auto_escape && cp.plans.Any(p => p != usingCar.escapePlan))
         {
             throw new("Auto escaping, no other plan can execute");
         }

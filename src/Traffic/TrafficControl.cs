@@ -316,10 +316,10 @@ namespace SimpleCore.Traffic
                                 try
                                 {
                                     var program = escaping.escapePlan.Compile("autoesc:" + escaping.escapePlan.name, false);
-                                    // The compiled program is queued only when the car holds no
-                                    // locks. The flag is cleared once compiling and queuing did
-                                    // not throw, whether or not anything was queued.
-                                    if (escaping.status.holdingLocks.Length == 0)
+                                    // The compiled program is forecast and queued only when the
+                                    // car is placed, holding locks. The flag is cleared once
+                                    // compiling and queuing did not throw.
+                                    if (escaping.status.holdingLocks.Length > 0)
                                         program.Forecast().Queue(true, true);
                                     escaping.status.auto_escape = false;
                                 }
