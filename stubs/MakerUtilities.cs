@@ -92,14 +92,28 @@ public static class StringDictConvert
         foreach (var f in type.GetFields())
         {
             if (fields.TryGetValue(f.Name, out var str))
-                r[f.Name] = f.FieldType == typeof(string) ? str
-                    : f.FieldType.IsEnum ? Enum.Parse(f.FieldType, str)
-                    : f.FieldType == typeof(bool) && str == "" ? true
-                    : Convert.ChangeType(str, f.FieldType, System.Globalization.CultureInfo.InvariantCulture);
+                r[f.Name] = ConvertValue(str, f.FieldType);
             else
                 r[f.Name] = f.GetValue(defaults);
         }
         return r;
+    }
+
+    /// <summary>An array is written as "[a,b]", each item converted to the element type.</summary>
+    private static object ConvertValue(string str, Type type)
+    {
+        if (type.IsArray)
+        {
+            var items = str.Trim().TrimStart('[').TrimEnd(']').Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var array = Array.CreateInstance(type.GetElementType(), items.Length);
+            for (var i = 0; i < items.Length; i++)
+                array.SetValue(ConvertValue(items[i], type.GetElementType()), i);
+            return array;
+        }
+        return type == typeof(string) ? str
+            : type.IsEnum ? Enum.Parse(type, str)
+            : type == typeof(bool) && str == "" ? true
+            : Convert.ChangeType(str, type, System.Globalization.CultureInfo.InvariantCulture);
     }
 }
 

@@ -117,6 +117,21 @@ namespace SimpleCore.Tests
         }
 
         [Fact]
+        public void MutexSites_AreLockableOnlyWhileEveryMemberIsAvailable()
+        {
+            SceneFixture.Cross();
+            SimpleLib.GetSite(3).fields["mutexes"] = "[7]";
+            SimpleLib.GetSite(5).fields["mutexes"] = "[7]";
+            SimpleLib.GetSite(5).fields["disabled"] = "";
+            TrafficControl.Invalidate();
+            var a = SceneFixture.Car(101, 1);
+            var run = SceneFixture.Compile(a, 3).Queue();
+            WaitFor(() => a.status.holdingLocks.SequenceEqual(new[] { 2 }) && a.status.TCStat.Contains("not lockable"));
+            SimpleLib.GetSite(5).fields.Remove("disabled");
+            Assert.True(run.Wait(10000));
+        }
+
+        [Fact]
         public void Teardown_DropsTheLocksOfACarThatIsWaiting()
         {
             SceneFixture.Cross();
