@@ -60,5 +60,22 @@ namespace SimpleCore.Tests
             Assert.True(SceneFixture.Compile(a, 3).Queue().Wait(5000));
             Assert.True(Scene.TestReachabilityState("door"));
         }
+
+        [Fact]
+        public void Reachability_AStateAnotherCarDeclares_IsNotRefusedForAnUnrelatedOne()
+        {
+            SceneFixture.Build(new[] { (1, 0f, 0f), (2, 4000f, 0f), (3, 8000f, 0f), (4, 0f, 9000f), (5, 4000f, 9000f) },
+                new[] { (11, 1, 2), (12, 2, 3), (13, 4, 5) });
+            Scene.conf.useReachability = true;
+            SimpleLib.GetSite(5).fields["declares"] = "gate";
+            SimpleLib.GetSite(3).fields["requires"] = "gate";
+            Scene.AddReachabilityState("lamp");
+            var a = SceneFixture.Car(101, 1);
+            var b = SceneFixture.Car(102, 4);
+            var second = SceneFixture.Compile(b, 5);
+            var first = SceneFixture.Compile(a, 3).Queue();
+            Assert.True(second.Queue().Wait(5000));
+            Assert.True(first.Wait(5000));
+        }
     }
 }

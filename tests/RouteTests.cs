@@ -41,6 +41,18 @@ namespace SimpleCore.Tests
         }
 
         [Fact]
+        public void Compile_CodesASiteAtItsAlternate_WhenTheCarUsesAlternates()
+        {
+            SceneFixture.Cross();
+            // S3 is coded at S4's coordinates; its id stays.
+            SimpleLib.GetSite(3).fields["alternate_1_site"] = "4";
+            var car = SceneFixture.Car(101, 1);
+            car.fields["useAlternate"] = "1";
+            var lines = SceneFixture.Plan(car, 1, 3).Compile("p", forecast: false).script.Split("\r\n");
+            Assert.Equal("agv.Go(4000,0,2,4000,4000,3,12,-1);", lines[3]);
+        }
+
+        [Fact]
         public void Coders_RunByPriority_AndABlockingCoderStopsTheRest()
         {
             SceneFixture.Cross();

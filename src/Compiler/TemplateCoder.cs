@@ -114,7 +114,7 @@ namespace SimpleCore.Compiler {
                     trueSite = SimpleLib.GetSite(int.Parse(site.fields[alternateKey])) ?? trueSite;
                 }
                 if (site.fields.ContainsKey(alternateKey+"_site")) {
-                    trueSite = SimpleLib.GetSite(int.Parse(site.fields[alternateKey])) ?? trueSite;
+                    trueSite = SimpleLib.GetSite(int.Parse(site.fields[alternateKey+"_site"])) ?? trueSite;
                 }
             }
 

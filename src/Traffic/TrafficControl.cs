@@ -1938,16 +1938,17 @@ namespace SimpleCore.Traffic
                 if (Scene.conf.useReachability)
                 {
                     var astates = MoreEnumerable.ToHashSet(rs.SelectMany(p => p.creach).SelectMany(p => p.declare.Concat(p.clear)));
-                    var initialState = MoreEnumerable.ToHashSet(o_istate.Where(p => !astates.Contains(p) && !Scene.conf.status.oracleStates.Contains(p)));
+                    bool Unattended(string p) => !astates.Contains(p) && !Scene.conf.status.oracleStates.Contains(p);
+                    var initialState = MoreEnumerable.ToHashSet(o_istate.Where(Unattended));
                     if (initialState.Any())
                     {
                         for (int step = 0; step < pending.Length; step++)
                         {
                             var reach = my_reach[step * 2 + 1];
-                            if (reach.require.Any(p => !initialState.Contains(p)) || reach.reject.Any(p => initialState.Contains(p)))
+                            if (reach.require.Any(p => Unattended(p) && !initialState.Contains(p)) || reach.reject.Any(p => Unattended(p) && initialState.Contains(p)))
                             {
-                                var missing = reach.require.Where(p => !initialState.Contains(p));
-                                var present = reach.reject.Where(p => initialState.Contains(p));
+                                var missing = reach.require.Where(p => Unattended(p) && !initialState.Contains(p));
+                                var present = reach.reject.Where(p => Unattended(p) && initialState.Contains(p));
                                 throw new Exception("Program " + name + " detects unattended reachability unsatisfied. Required but missing states: `" + string.Join(",", missing) + "`, Rejected but present states: `" + string.Join(",", present) + "`. Either add to oracle or have a vehicle take care of these states!");
                             }
                             if (reach.declare.Count + reach.clear.Count > 0)
