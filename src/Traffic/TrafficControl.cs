@@ -1945,10 +1945,10 @@ namespace SimpleCore.Traffic
                         for (int step = 0; step < pending.Length; step++)
                         {
                             var reach = my_reach[step * 2 + 1];
-                            if (reach.require.Any(p => Unattended(p) && !initialState.Contains(p)) || reach.reject.Any(p => Unattended(p) && initialState.Contains(p)))
+                            var missing = reach.require.Where(p => Unattended(p) && !initialState.Contains(p)).ToArray();
+                            var present = reach.reject.Where(p => Unattended(p) && initialState.Contains(p)).ToArray();
+                            if (missing.Any() || present.Any())
                             {
-                                var missing = reach.require.Where(p => Unattended(p) && !initialState.Contains(p));
-                                var present = reach.reject.Where(p => Unattended(p) && initialState.Contains(p));
                                 throw new Exception("Program " + name + " detects unattended reachability unsatisfied. Required but missing states: `" + string.Join(",", missing) + "`, Rejected but present states: `" + string.Join(",", present) + "`. Either add to oracle or have a vehicle take care of these states!");
                             }
                             if (reach.declare.Count + reach.clear.Count > 0)
