@@ -178,7 +178,7 @@ namespace SimpleCore
                         if (aliveIter == iter)
                         {
                             G.pushStatus("Keep alive still stuck, try diagnosis...");
-                            ac.AppendDebug("Keep alive stuck severely", "S");
+                            ac?.AppendDebug("Keep alive stuck severely", "S");
                             SimpleLib.OnKeepAliveStucked?.Invoke(keepAlive);
                         }
                     }

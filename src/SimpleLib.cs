@@ -261,10 +261,14 @@ namespace SimpleCore
                 return;
             Scene.currentScene.Sites.TryRemove(id, out var s2);
             // Linked tracks are removed from Tracks directly, so OnRemove is raised once, for the
-            // site only.
+            // site only. Each also leaves the track index and its other end's relatedTracks.
             foreach (var item in s.relatedTracks)
             {
-                Scene.currentScene.Tracks.TryRemove(item, out var t);
+                if (!Scene.currentScene.Tracks.TryRemove(item, out var t))
+                    continue;
+                Scene.currentScene.trackIndex.TryRemove(KeyValuePair.Create((t.siteA, t.siteB), t));
+                Scene.currentScene.trackIndex.TryRemove(KeyValuePair.Create((t.siteB, t.siteA), t));
+                GetSite(t.GetOther(id))?.relatedTracks.RemoveAll(p => p == item);
             }
             OnRemove?.Invoke(s);
         }

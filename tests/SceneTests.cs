@@ -48,6 +48,24 @@ namespace SimpleCore.Tests
         }
 
         [Fact]
+        public void TrackIndex_FollowsAMovedEnd_AndDropsTheTracksOfARemovedSite()
+        {
+            SceneFixture.Build(new[] { (1, 0f, 0f), (2, 4000f, 0f), (3, 8000f, 0f), (4, 0f, 4000f) }, new[] { (11, 1, 2), (12, 2, 3) });
+            var track = SimpleLib.GetTrack(12);
+            track.siteB = 4;
+            Assert.Same(track, SimpleLib.TryGetTrack(4, 2));
+            Assert.Null(SimpleLib.TryGetTrack(2, 3));
+            track.siteA = 1;
+            Assert.Same(track, SimpleLib.TryGetTrack(1, 4));
+            Assert.Null(SimpleLib.TryGetTrack(2, 4));
+            SimpleLib.RemoveSite(1);
+            Assert.Null(SimpleLib.TryGetTrack(2, 1));
+            Assert.Null(SimpleLib.TryGetTrack(4, 1));
+            Assert.Empty(SimpleLib.GetSite(2).relatedTracks);
+            Assert.Empty(SimpleLib.GetSite(4).relatedTracks);
+        }
+
+        [Fact]
         public void Tags_KeepFirstOrOverwrite_AndLogThroughDiagnosis()
         {
             var site = new Site { id = 7001, name = "tagged" };

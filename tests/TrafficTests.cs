@@ -168,6 +168,17 @@ namespace SimpleCore.Tests
 #pragma warning restore CS0612
 
         [Fact]
+        public void AGVInterface_StoresAFailingPlainAction_AndSkipsLaterColumns()
+        {
+            var agv = new SimulatedCar().agv;
+            var ran = false;
+            agv.Queue(() => throw new InvalidOperationException("device fault"));
+            agv.Queue(() => ran = true);
+            Assert.Equal("device fault", Assert.Throws<InvalidOperationException>(() => agv.Wait()).Message);
+            Assert.False(ran);
+        }
+
+        [Fact]
         public void Programs_MustBeForecastBeforeQueued_AndOneAtATimeBeforeQueued()
         {
             SceneFixture.Cross();

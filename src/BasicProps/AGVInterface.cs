@@ -32,6 +32,7 @@ namespace SimpleCore.BasicProps {
         /// Pipe and column of the stored failure; tasks at that column or later skip.
         /// </summary>
         private (int, int) except;
+        private readonly object errorLock = new object();
         /// <summary>
         /// Grows the list to at least n pipes, seeding each with a completed task so Last() always
         /// has a task to await.
@@ -93,27 +94,33 @@ namespace SimpleCore.BasicProps {
                     if (prevTask != null) {
                         await prevTask.ConfigureAwait(false);
                     }
-                    // Skips tasks at or past the failed column, in any pipe.
-                    if (_pipelineError != null && mycol >= except.Item2) {
-                        return;
-                    }
-                    // Only pipe 0 reacts to Flush; it turns the flush into a stored error at its
-                    // position, so later columns skip.
-                    if (flushing && myrow == 0) {
-                        if (_pipelineError != null) {
+                    // Skips tasks at or past the failed column, in any pipe. The error and its
+                    // position are read and written together under errorLock.
+                    lock (errorLock) {
+                        if (_pipelineError != null && mycol >= except.Item2) {
                             return;
                         }
-                        _pipelineError = new Exception("flushed");
-                        except = (myrow, mycol);
-                        return;
+                        // Only pipe 0 reacts to Flush; it turns the flush into a stored error at
+                        // its position, so later columns skip.
+                        if (flushing && myrow == 0) {
+                            if (_pipelineError != null) {
+                                return;
+                            }
+                            _pipelineError = new Exception("flushed");
+                            except = (myrow, mycol);
+                            return;
+                        }
                     }
-                    var act = action();
-                    if (act != null) {
-                        // Errors are stored rather than thrown, so this task still completes and
-                        // the tasks behind it run their own checks.
-                        try {
+                    // Errors are stored rather than thrown, so this task still completes and the
+                    // tasks behind it run their own checks. A plain Action throws from action()
+                    // itself, so the call is inside the try too.
+                    try {
+                        var act = action();
+                        if (act != null) {
                             await act.ConfigureAwait(false);
-                        } catch (Exception e) {
+                        }
+                    } catch (Exception e) {
+                        lock (errorLock) {
                             _pipelineError = e;
                             except = (myrow, mycol);
                         }

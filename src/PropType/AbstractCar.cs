@@ -655,11 +655,12 @@ namespace SimpleCore.PropType
         public virtual int DesiredKeepAliveIntervalMs => Math.Max(1, Scene.conf.Car_UpdateInterval);
         /// <summary>
         /// Returns the last pending site, else the last held site, else -1; holding [3,4] with
-        /// pending [7] gives 7.
+        /// pending [7] gives 7. Read under syncTrafficSequence, the lock NoSchedule and
+        /// TrafficReset replace the lists under.
         /// </summary>
         public int GetLastSite()
         {
-            lock (this)
+            lock (syncTrafficSequence)
             {
                 return status.pendingLocks.Length > 0 ? status.pendingLocks.Last() : status.holdingLocks.Length > 0 ? status.holdingLocks.Last() : -1;
             }

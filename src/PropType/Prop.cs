@@ -197,7 +197,9 @@ namespace SimpleCore.PropType
         /// </summary>
         public void MakeCarUnavailable(AbstractCar car)
         {
-            var arr = tags.TryGetValue("unavailable", out var v) ? v.Split(',') : new string[0];
+            var arr = tags.TryGetValue("unavailable", out var v) ? v?.Split(',') : new string[0];
+            // A null value already blocks every car, this one included.
+            if (arr == null) return;
             tags.Add("unavailable", string.Join(",", arr.Concat(new[] { car.id.ToString() })));
         }
         /// <summary>
@@ -238,8 +240,9 @@ namespace SimpleCore.PropType
 
         /// <summary>
         /// The setter moves this id from the old site's relatedTracks to the new site's, adding it
-        /// at most once, but only when SimpleLib resolves this track's id to this same instance;
-        /// before that only the field changes.
+        /// at most once, and moves the track index from the old pair of ends to the new one, but
+        /// only when SimpleLib resolves this track's id to this same instance; before that only
+        /// the field changes.
         /// </summary>
         public int siteA {
             get => _siteA; 
@@ -251,6 +254,10 @@ namespace SimpleCore.PropType
                     {
                         site.relatedTracks.Add(id);
                     }
+                    Scene.currentScene.trackIndex.TryRemove(KeyValuePair.Create((_siteA, siteB), this));
+                    Scene.currentScene.trackIndex.TryRemove(KeyValuePair.Create((siteB, _siteA), this));
+                    Scene.currentScene.trackIndex[(value, siteB)] = this;
+                    Scene.currentScene.trackIndex[(siteB, value)] = this;
                 }
                 _siteA = value;
             }
@@ -265,9 +272,11 @@ namespace SimpleCore.PropType
                     {
                         site.relatedTracks.Add(id);
                     }
+                    Scene.currentScene.trackIndex.TryRemove(KeyValuePair.Create((siteA, _siteB), this));
+                    Scene.currentScene.trackIndex.TryRemove(KeyValuePair.Create((_siteB, siteA), this));
+                    Scene.currentScene.trackIndex[(siteA, value)] = this;
+                    Scene.currentScene.trackIndex[(value, siteA)] = this;
                 }
-                Scene.currentScene.trackIndex[(siteA, siteB)] = this;
-                Scene.currentScene.trackIndex[(siteB, siteA)] = this;
                 _siteB = value;
             }
         }
