@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using LessokajiWeaverUtilities.Utilities.MaxValueKeeper;
 using SimpleCore.Compiler;
 using SimpleCore.Simulation;
 using Xunit;
@@ -90,6 +91,45 @@ namespace SimpleCore.Tests
                 plan.codeArr[i] = $"end({site.id});";
                 return true;
             }
+        }
+
+        [Fact]
+        public void DestinationOnAnotherCarsRoute_IsRefused_WhenIgnoreTargetsNameOnlyOtherCars()
+        {
+            SceneFixture.Cross();
+            // Car 102 holds S4 and will leave it for S5.
+            var b = SceneFixture.Car(102, 4);
+            SceneFixture.Compile(b, 5);
+            var plan = new SegmentPlan { usingCar = SceneFixture.Car(101, 1) };
+            plan.attributes.Add(new[] { (carId: 999, holdId: 0) });
+            Assert.Throws<BasicHeuristics.DestinationOnRouteException>(() => plan.FindRoute(SimpleLib.GetSite(1), SimpleLib.GetSite(4)));
+        }
+
+        [Fact]
+        public void CutHeuristic_KeepsTheFiveLargest_AndDropsARepeatedCutEdgeWithoutCountingIt()
+        {
+            var cutType = typeof(BasicHeuristics).Assembly.GetType("SimpleCore.Compiler.CoreHeuristics.Cut");
+            var keeper = (IMaxKeeper<float>)Activator.CreateInstance(cutType.GetNestedType("Min5"));
+            foreach (var v in new float[] { 9, 1, 2, 3, 4, 10, 5, 6 })
+                keeper.Add(v);
+            Assert.Equal(new float[] { 4, 5, 6, 9, 10 }, keeper.GetArray().OrderBy(v => v));
+
+            Scene.conf = new Config { Search_MaxKeepResult = 2 };
+            var cut = Activator.CreateInstance(cutType);
+            bool Keep(SegmentPlan.SearchStat stat) => (bool)cutType.GetMethod("CutOp").Invoke(cut, new object[] { stat });
+            SegmentPlan.SearchStat Step(SegmentPlan.SearchStat previous, PropType.Site site, double price, params int[] sequence) =>
+                new SegmentPlan.SearchStat { previous = previous, CurrentSite = site, price = price, sequence = sequence };
+            var s1 = new PropType.Site { id = 1 };
+            var s2 = new PropType.Site { id = 2 };
+            s1.fields["cut"] = "";
+            var root = Step(null, new PropType.Site { id = 10 }, 0, 10);
+            var atCut = Step(root, s1, 0, 10, 1);
+            Assert.True(Keep(atCut));
+            // The first route over the edge S1 -> S2 takes it, and a second one is dropped.
+            Assert.True(Keep(Step(atCut, s2, 10, 10, 4, 1, 2)));
+            Assert.False(Keep(Step(atCut, s2, 20, 10, 1, 2)));
+            // The dropped route was not counted, so S2 is still below its cap of two routes.
+            Assert.True(Keep(Step(Step(root, new PropType.Site { id = 4 }, 0, 10, 4), s2, 15, 10, 1, 4, 2)));
         }
 
         [Fact]

@@ -208,7 +208,7 @@ namespace SimpleCore.Compiler
 
 
 
-                (int carId, int holdId)? appended = attrIgnoreTargets == null ? default((int carId, int holdId)?) : attrIgnoreTargets.FirstOrDefault(daa => daa.carId == ccar.id);
+                (int carId, int holdId)? appended = attrIgnoreTargets == null ? default((int carId, int holdId)?) : attrIgnoreTargets.Cast<(int carId, int holdId)?>().FirstOrDefault(daa => daa.Value.carId == ccar.id);
 
                 lock (ccar)
                 {

@@ -1074,12 +1074,12 @@ public class SegmentPlan : Prop
     /// </summary>
     internal void Forecast(CarProgram cp, string scriptInfo, SegmentPlan escapePlan = null)
     {
-        lock (usingCar.sync_plan)
-        {
         if (usingCar == null)
         {
             throw new("Using car is not assigned!");
         }
+        lock (usingCar.sync_plan)
+        {
 
         // While auto escaping, only a program of the car's escape plan may be forecast; this plan
         // is the merge of the program's plans.

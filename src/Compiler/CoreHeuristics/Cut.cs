@@ -69,6 +69,9 @@ namespace SimpleCore.Compiler.CoreHeuristics {
                                 cache = heap0;
                                 heap0 = heap1;
                                 heap1 = cache;
+                                // The old root now sits at heap1 and sinks below heap3 and heap4.
+                                if (heap1 > heap3) (heap1, heap3) = (heap3, heap1);
+                                if (heap1 > heap4) (heap1, heap4) = (heap4, heap1);
                             }
                             if (heap0 > heap2) {
                                 cache = heap0;
@@ -141,6 +144,12 @@ namespace SimpleCore.Compiler.CoreHeuristics {
         public bool CutOp(SegmentPlan.SearchStat stat) {
             var o = stat.CurrentSite.id;
             var p = Math.Round(stat.price / Scene.conf.Search_DistanceSlot);
+            // A route over an edge already taken from a cut site is rejected before it is counted
+            // or recorded.
+            var cc = (stat.previous.CurrentSite.id, o);
+            if (csite.Contains(cc.Item1) && cut.Contains(cc)) {
+                return false;
+            }
             if (ptRestriction.TryGetValue(o, out CVisit visitor)) {
                 // At the cap, a route survives only if it is within PRICE_RANGE of the best price.
                 // It must also pass at least one site that is unrecorded or recorded at no lower
@@ -165,8 +174,9 @@ namespace SimpleCore.Compiler.CoreHeuristics {
                 if (visitor.minPrice > stat.price)
                     visitor.minPrice = stat.price;
             } else {
-                // First route to this site; CVisit's constructor already counts it as one visit.
-                ptRestriction[o] = new CVisit();
+                // First route to this site; CVisit's constructor already counts it as one visit, and
+                // its price is the best so far.
+                ptRestriction[o] = new CVisit { minPrice = stat.price };
                 foreach (var i in stat.sequence) {
                     ptRestriction[o].site_prices[i] = stat.price;
                 }
@@ -179,13 +189,8 @@ namespace SimpleCore.Compiler.CoreHeuristics {
             }
 
             // Only edges leaving a cut site are tracked: the first route over such an edge records
-            // it, and later ones are rejected.
+            // it, and later ones are rejected above.
             if (csite.Contains(stat.previous.CurrentSite.id)) {
-                var cc = (stat.previous.CurrentSite.id, o);
-
-                if (cut.Contains(cc)) {
-                    return false;
-                }
                 cut.Add(cc);
             }
 
