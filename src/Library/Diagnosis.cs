@@ -1,10 +1,11 @@
 /*
  * Collects diagnostics along three paths: Log formats a timestamped line and queues it for both
  * the console and disk, Toast keeps on-screen notices, and Post does both. The static constructor
- * starts two threads: one writes console batches, and the other calls FlushPendingLogs every
- * second to append grouped lines to rotating files. A notice either replaces an earlier one with
- * the same tag in a keyed list or goes onto a circular stack, and DePost moves a keyed notice onto
- * that stack. Toast, DePost and the counters all lock on diags.
+ * starts two background threads: one writes console batches, and the other calls FlushPendingLogs
+ * every second to append grouped lines to rotating files; process exit flushes the rest. A notice
+ * either replaces an earlier one with the same tag in a keyed list or goes onto a circular stack,
+ * and DePost moves a keyed notice onto that stack. Toast, DePost, the snapshot and the counters
+ * all lock on diags.
  */
 using System;
 using System.Collections.Concurrent;
@@ -103,8 +104,11 @@ namespace SimpleCore.Library
                     Thread.Sleep(1000);
                 }
             })
-            { Name = "Diagnosis" };
+            { Name = "Diagnosis", IsBackground = true };
             logThread.Start();
+            // The log thread no longer keeps the process alive, so what it has not written yet is
+            // written at exit.
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => FlushPendingLogs();
 
             Thread consoleThread = new Thread(ConsoleLoop)
             { Name = "DiagnosisConsole", IsBackground = true };
@@ -310,7 +314,12 @@ namespace SimpleCore.Library
         /// 返回诊断快照（用于面板枚举）：先是带 tag 的条目，再是 <see cref="Toast(string,string)"/> 写入的环形缓冲条目。
         /// </summary>
         public static DiagnosisItem[] GetAllDiagnosis()
-            => diagsLs.Concat(q.GetAll()).ToArray();
+        {
+            lock (diags)
+            {
+                return diagsLs.Concat(q.GetAll()).ToArray();
+            }
+        }
 
         /// <summary>
         /// Indexes the tagged notices first and then the stack, so with three tagged notices, id 3
