@@ -68,7 +68,5 @@ class Program
         {
             Console.WriteLine($"Route S3 -> S6 fails: {ex.GetType().Name}: {ex.Message}");
         }
-        // Diagnosis, Scene and traffic control keep service threads running: end the process.
-        Environment.Exit(0);
     }
 }

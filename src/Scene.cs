@@ -154,7 +154,7 @@ namespace SimpleCore
                     Diagnosis.Post($"* Keep alive thread {Thread.CurrentThread.ManagedThreadId} aborted");
                 }
             })
-            { Name = "KeepAlive" };
+            { Name = "KeepAlive", IsBackground = true };
             keepAlive.Start();
             new Thread(() =>
             {
@@ -198,7 +198,7 @@ namespace SimpleCore
                         Thread.Sleep(200);
                     }
                 }
-            }) { Name = "SanityCheck"}.Start();
+            }) { Name = "SanityCheck", IsBackground = true }.Start();
         }
         /// <summary>
         /// Its indexer hides the ConcurrentDictionary one, so reading a missing key through a

@@ -168,6 +168,37 @@ namespace SimpleCore.Tests
 #pragma warning restore CS0612
 
         [Fact]
+        public void TerminalSink_IsGranted_WhileAnotherCarHoldsASiteThatDoesNotConflict()
+        {
+            SceneFixture.Cross();
+            SimpleLib.GetSite(3).fields["sink"] = "true";
+            SimpleLib.GetSite(3).fields["terminal"] = "true";
+            TrafficControl.Invalidate();
+            var a = SceneFixture.Car(101, 1);
+            SceneFixture.Car(102, 5);
+            Assert.True(SceneFixture.Compile(a, 3).Queue().Wait(10000), a.status.TCStat);
+            Assert.Equal(new[] { 3 }, a.status.holdingLocks);
+        }
+
+        [Fact]
+        public void Forecast_MeetingACarThatEndsOnATerminalSite_FindsAGoalBehindIt()
+        {
+            SceneFixture.Build(new[] { (0, -4000f, 0f), (1, 0f, 0f), (2, 4000f, 0f), (3, 8000f, 0f), (4, 4000f, 4000f), (5, 8000f, 4000f) },
+                new[] { (10, 0, 1), (11, 1, 2), (12, 2, 3), (13, 2, 4), (14, 2, 5) });
+            // Car 101 stays on the terminal S3, and S5, where car 102 ends, shares a mutex with it.
+            SimpleLib.GetSite(3).fields["terminal"] = "true";
+            SimpleLib.GetSite(3).fields["mutexes"] = "[7]";
+            SimpleLib.GetSite(5).fields["mutexes"] = "[7]";
+            TrafficControl.Invalidate();
+            var a = SceneFixture.Car(101, 0);
+            var b = SceneFixture.Car(102, 4);
+            // One move of car 101 first, so the two cars' access order positions differ.
+            Assert.True(SceneFixture.Compile(a, 1).Queue().Wait(10000));
+            SceneFixture.Compile(a, 3);
+            SceneFixture.Compile(b, 5);
+        }
+
+        [Fact]
         public void AGVInterface_StoresAFailingPlainAction_AndSkipsLaterColumns()
         {
             var agv = new SimulatedCar().agv;

@@ -314,16 +314,16 @@ namespace SimpleCore.Extras
                 return false;
             }
             /// <summary>
-            /// Draws each rectangle by connecting every corner to the next in array order with the
-            /// given colour.
+            /// Draws each rectangle by connecting every corner to the next in array order, and the
+            /// last back to the first, with the given colour.
             /// </summary>
             public void Visualize(VirtualPainter p, System.Drawing.Color color)
             {
                 foreach (var rect in Rectangles)
                 {
-                    for (int i = 1; i < rect.Corners.Length; i++)
+                    for (int i = 1; i <= rect.Corners.Length; i++)
                     {
-                        p.DrawLine(color, rect.Corners[i - 1], rect.Corners[i], false,false, 1);
+                        p.DrawLine(color, rect.Corners[i - 1], rect.Corners[i % rect.Corners.Length], false,false, 1);
                     }
                 }
             }

@@ -343,7 +343,7 @@ namespace SimpleCore.Traffic
                         Diagnosis.Post("TC_Daemon loop iteration failed: " + ExceptionFormatter.FormatEx(ex), "TrafficControl", true);
                     }
                 }
-            }) { Name = "TC_Daemon" }.Start();
+            }) { Name = "TC_Daemon", IsBackground = true }.Start();
         }
 
         /// <summary>
@@ -791,11 +791,11 @@ namespace SimpleCore.Traffic
                         Action onLocked = null;
                         var siteFields = getSiteInfo(lockingSite.id).si;
                         // Sink sites skip the matrix search. A terminal sink needs TerminalFree to
-                        // hold for every car in the scene, unless
+                        // hold for every other car in the scene, unless
                         // Traffic_SinkTerminalSiteIgnoreConflicts is set.
                         if (siteFields.sink)
                         {
-                            if (siteFields.terminal && !Scene.conf.Traffic_SinkTerminalSiteIgnoreConflicts && !Scene.currentScene.Cars.Values.All(TerminalFree))
+                            if (siteFields.terminal && !Scene.conf.Traffic_SinkTerminalSiteIgnoreConflicts && !Scene.currentScene.Cars.Values.All(p => p == car || TerminalFree(p)))
                                 return Reply(false, string.Format("{0}ST, occupied", lockingSite.id));
                         }
                         else
@@ -1041,13 +1041,13 @@ namespace SimpleCore.Traffic
                 }
             }
 
-            // Used for terminal sinks. A car p passes when every site it holds tests pair-atomic
-            // with the target site. With envelopes on, none of p's held envelope entries may also
+            // Used for terminal sinks. A car p passes when no site it holds tests pair-atomic with
+            // the target site. With envelopes on, none of p's held envelope entries may also
             // intersect this car's two entries for its next step. The envelope test is skipped
             // when this car's envelope list is shorter than holding * 2 + 1.
             bool TerminalFree(AbstractCar p)
             {
-                bool atomic = p.status.holdingLocks.All(z => IsPairAtomic(z, lockingSite.id));
+                bool atomic = p.status.holdingLocks.All(z => !IsPairAtomic(z, lockingSite.id));
                 int hl = car.status.holdingLocks.Length;
                 bool envelopeFree = !Scene.conf.useEnvelope
                                     || car.envelops.Length < hl * 2 + 1
@@ -1611,16 +1611,16 @@ namespace SimpleCore.Traffic
                                 CtingAllWaiting();
                                 dbg2 += ",cd=11";
                                 // iters resumes from the count stored on the car at its previous
-                                // refusal, and thisr takes a snapshot of each related car's stop
-                                // counters into rr.
+                                // refusal. thisr, a snapshot of each related car's stop counters,
+                                // is compared with the one that refusal stored in rr.
                                 iters = car.status.bb3iters;
                                 var thisr = related.Select<AbstractCar, (int, int, int)>(rc => (rc.id, rc.status.trafficStopped.Item1, rc.status.trafficStopped.Item2)).ToArray();
-                                if (related.Any(rc => thisr.All(zc => zc.Item1 != rc.id)))
+                                if (related.Any(rc => car.status.rr.All(zc => zc.Item1 != rc.id)))
                                 {
                                     car.status.rr = thisr;
                                     iters = 0;
                                 }
-                                else if (iters == 0 || related.All(rc => thisr.Any(zc => zc.Item1 == rc.id && (zc.Item2 < rc.status.trafficStopped.Item1 || zc.Item3 < rc.status.trafficStopped.Item2 || zc.Item2 < rc.status.latestTrafficGSync.Item1))))
+                                else if (iters == 0 || related.All(rc => car.status.rr.Any(zc => zc.Item1 == rc.id && (zc.Item2 < rc.status.trafficStopped.Item1 || zc.Item3 < rc.status.trafficStopped.Item2 || zc.Item2 < rc.status.latestTrafficGSync.Item1))))
                                 {
                                     car.status.rr = thisr;
                                     iters++;
@@ -2091,7 +2091,7 @@ namespace SimpleCore.Traffic
                     if (getSiteInfo(r.vcpending[r.vcpending.Length - 1 - r.escapeLen]).si.terminal)
                     {
                         int scan = sim;
-                        int stop = mine ? r.si : r.sj;
+                        int stop = r.si;
                         do
                         {
                             if (Seed(scan, sjm))
@@ -2102,7 +2102,7 @@ namespace SimpleCore.Traffic
                     if (actualPendingTailID >= 0 && getSiteInfo(pending[actualPendingTailID]).si.terminal)
                     {
                         int scan = sjm;
-                        int stop = mine ? r.sj : r.si;
+                        int stop = r.sj;
                         do
                         {
                             if (Seed(sim, scan))
