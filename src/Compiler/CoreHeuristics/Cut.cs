@@ -147,7 +147,7 @@ namespace SimpleCore.Compiler.CoreHeuristics {
             // A route over an edge already taken from a cut site is rejected before it is counted
             // or recorded.
             var cc = (stat.previous.CurrentSite.id, o);
-            if (csite.Contains(cc.Item1) && cut.Contains(cc)) {
+            if (cut.Contains(cc)) {
                 return false;
             }
             if (ptRestriction.TryGetValue(o, out CVisit visitor)) {
@@ -190,7 +190,7 @@ namespace SimpleCore.Compiler.CoreHeuristics {
 
             // Only edges leaving a cut site are tracked: the first route over such an edge records
             // it, and later ones are rejected above.
-            if (csite.Contains(stat.previous.CurrentSite.id)) {
+            if (csite.Contains(cc.Item1)) {
                 cut.Add(cc);
             }
 
