@@ -124,12 +124,12 @@ namespace SimpleCore
                             var roundMs = roundWatch.ElapsedMilliseconds;
                             if (roundMs >= 100)
                             {
-                                var watch = Stopwatch.GetTimestamp();
+                                var now = Stopwatch.GetTimestamp();
                                 // At most one probe line per second, since Stopwatch.Frequency is
                                 // timestamp ticks per second.
-                                if (watch - lastKeepAliveSlowLog >= Stopwatch.Frequency)
+                                if (now - lastKeepAliveSlowLog >= Stopwatch.Frequency)
                                 {
-                                    lastKeepAliveSlowLog = watch;
+                                    lastKeepAliveSlowLog = now;
                                     Diagnosis.Log($"[ui-stall] PROBE keepalive-round {roundMs}ms cars={keepAlive_cars.Length} sleep={minWait} slowest={slowestCarName}({slowestCarId}) {slowestKeepAliveMs}ms", "ui-stall", true);
                                 }
                             }
@@ -227,7 +227,7 @@ namespace SimpleCore
         internal MyDict<int, PropType.Site> Sites = new();
         internal MyDict<int, PropType.Track> Tracks = new();
         internal MyDict<int, PropType.AbstractCar> Cars = new();
-        internal MyDict<(int Site, int Iter), PropType.Track> trackIndex = new();
+        internal MyDict<(int SiteA, int SiteB), PropType.Track> trackIndex = new();
         internal TypeSet tags = new();
 
         /// <summary>
@@ -250,10 +250,7 @@ namespace SimpleCore
                 lock (SimpleCore.Traffic.TrafficControl.syncTrafficSequence)
                 {
                     envelops = car.envelops;
-                    locks = car.status.holdingLocks;
-                    var pending = car.status.pendingLocks;
-                    var escape = car.status.escape;
-                    locks = locks.Concat(pending).Concat(escape).ToArray();
+                    locks = car.status.holdingLocks.Concat(car.status.pendingLocks).Concat(car.status.escape).ToArray();
                 }
                 //每把锁对应一个 repeated sites 中的停留段，共 2n-1 个 envelope
                 if ((locks.Length * 2 - 1) != envelops.Length)

@@ -169,12 +169,7 @@ namespace SimpleCore
         /// </summary>
         public static Prop[] Things()
         {
-            var sites = Scene.currentScene.Sites.Values.ToArray();
-            var sitesL = new List<Prop>(sites.Length);
-            sitesL.AddRange(sites);
-            var tracksL = new List<Prop>(Scene.currentScene.Tracks.Values).ToArray();
-            var carsL = new List<Prop>(Scene.currentScene.Cars.Values).ToArray();
-            return sitesL.Concat(tracksL).Concat(carsL).ToArray();
+            return Scene.currentScene.Sites.Values.Concat<Prop>(Scene.currentScene.Tracks.Values).Concat(Scene.currentScene.Cars.Values).ToArray();
         }
 
         /// <summary>
@@ -225,7 +220,7 @@ namespace SimpleCore
         {
             if (!Scene.currentScene.Tracks.TryGetValue(i, out var t))
                 return;
-            Scene.currentScene.Tracks.TryRemove(i, out var t2);
+            Scene.currentScene.Tracks.TryRemove(i, out _);
             if(Scene.currentScene.Sites.ContainsKey(t.siteA))
                 Scene.currentScene.Sites[t.siteA].relatedTracks.RemoveAll(p => p == i);
             if (Scene.currentScene.Sites.ContainsKey(t.siteB))
@@ -233,8 +228,8 @@ namespace SimpleCore
             // Listeners run while trackIndex may still map the pair to this track.
             OnRemove?.Invoke(t);
             var indices = Scene.currentScene.trackIndex;
-            ((ICollection<KeyValuePair<ValueTuple<int, int>, Track>>)indices).Remove(new KeyValuePair<ValueTuple<int, int>, Track>((t.siteA, t.siteB), t));
-            ((ICollection<KeyValuePair<ValueTuple<int, int>, Track>>)indices).Remove(new KeyValuePair<ValueTuple<int, int>, Track>((t.siteB, t.siteA), t));
+            indices.TryRemove(KeyValuePair.Create((t.siteA, t.siteB), t));
+            indices.TryRemove(KeyValuePair.Create((t.siteB, t.siteA), t));
             // Puts back any other track joining the same pair. Example: tracks 1 and 2 both join
             // sites 3 and 7, and the index holds 2. Removing 2 drops (3,7) and (7,3), and this
             // loop re-adds track 1 under both keys.
@@ -259,7 +254,7 @@ namespace SimpleCore
         {
             if (!Scene.currentScene.Sites.TryGetValue(id, out var s))
                 return;
-            Scene.currentScene.Sites.TryRemove(id, out var s2);
+            Scene.currentScene.Sites.TryRemove(id, out _);
             // Linked tracks are removed from Tracks directly, so OnRemove is raised once, for the
             // site only. Each also leaves the track index and its other end's relatedTracks.
             foreach (var item in s.relatedTracks)
@@ -278,7 +273,7 @@ namespace SimpleCore
             // An unknown id does nothing, and no hook fires.
             if (!Scene.currentScene.Cars.TryGetValue(id, out var c))
                 return;
-            Scene.currentScene.Cars.TryRemove(id, out var c2);
+            Scene.currentScene.Cars.TryRemove(id, out _);
             OnRemove?.Invoke(c);
         }
 

@@ -243,7 +243,7 @@ namespace SimpleCore.PropType
             // after a successful reset.
             status.usage.AddUsage("base", new CarUsage.CarUsageInfo(true, true) { scheduling = false, refreshing = true });
             string str = "no schedule. ";
-            List<int> invokelist = new();
+            List<int> markedUnavailable = new();
             // Replaced on every call, so only this call's envelope-blocked sites are remembered.
             nsEnvelopeCSite = new HashSet<Site>();
             lock (syncTrafficSequence)
@@ -265,10 +265,10 @@ namespace SimpleCore.PropType
                         if (s != null)
                         {
                             s.MakeAllCarsUnavailable();
-                            invokelist.Add(id);
+                            markedUnavailable.Add(id);
                         }
                     }
-                    str += $"[{string.Join(",", invokelist)}] marks unavailable";
+                    str += $"[{string.Join(",", markedUnavailable)}] marks unavailable";
                     if (makeUnavailableIncludingEnvelope)
                     {
                         foreach (var ccar in SimpleLib.GetAllCars())
@@ -292,7 +292,7 @@ namespace SimpleCore.PropType
                             if (s != null)
                             {
                                 s.MakeAllCarsUnavailable();
-                                invokelist.Add(s.id);
+                                markedUnavailable.Add(s.id);
                                 str += $" {s.id} marks unavailable due to envelope";
                             }
                         }
@@ -315,7 +315,7 @@ namespace SimpleCore.PropType
                 status.programs.Clear(this);
             }
             AppendDebug(str);
-            return invokelist.ToArray();
+            return markedUnavailable.ToArray();
         }
 
         /// <summary>
@@ -384,12 +384,11 @@ namespace SimpleCore.PropType
                     // Dummy program tagged with the car's latest shape and pose, used only to
                     // compute envelopes and reachability along the escape route.
                     escapeP = new CarProgram { name = $"reset:{name}({id})", plans = new[] { new SegmentPlan() } };
-                    var cp = escapeP;
-                    cp.status.state = CarProgram.StatusEnum.Dummy;
-                    cp.cpTags.Add(latestShape);
-                    cp.cpTags.Add(latestPose);
-                    EnvelopEngine.ProcessPlanEnvelope(cp, escape);
-                    ReachabilityEngine.ProcessPlanReachability(cp, escape);
+                    escapeP.status.state = CarProgram.StatusEnum.Dummy;
+                    escapeP.cpTags.Add(latestShape);
+                    escapeP.cpTags.Add(latestPose);
+                    EnvelopEngine.ProcessPlanEnvelope(escapeP, escape);
+                    ReachabilityEngine.ProcessPlanReachability(escapeP, escape);
                 }
             }
             // Offline cars (those holding no locks) are queried before the locks are taken. A

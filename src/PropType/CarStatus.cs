@@ -61,7 +61,7 @@ namespace SimpleCore.PropType
         public int negCord = 9999999;
         internal void ComputeNegCord()
         {
-            bool gs(int siteid)
+            bool counts(int siteid)
             {
                 var c = getSiteInfo(siteid).si;
                 // With ComputeTerminalTraffic on, a site counts only if it is a sink and not a
@@ -71,9 +71,9 @@ namespace SimpleCore.PropType
             // The result is 0 when no lock is held or the last held site counts. Otherwise it is
             // the 1-based position of the first counting pending site: pending [8,9,4] with only 9
             // counting gives 2. It is 999999 when no site counts.
-            if (holdingLocks.Length == 0 || gs(holdingLocks.Last())) { negCord = 0; return; }
+            if (holdingLocks.Length == 0 || counts(holdingLocks.Last())) { negCord = 0; return; }
             foreach (var (p, i) in pendingLocks.Select((p, i) => (p, i)))
-                if (gs(p)) { negCord = i + 1; return; }
+                if (counts(p)) { negCord = i + 1; return; }
             negCord = 999999;
         }
         public int trafficTest = -1;

@@ -20,23 +20,23 @@ namespace SimpleCore.PropType
                 this.scheduling = scheduling; this.refreshing = refreshing;
             }
         }
-        Dictionary<string, CarUsageInfo> tinfos = new Dictionary<string, CarUsageInfo>();
-        public void RemoveUsage(string who) { lock (this) { tinfos.Remove(who); } }
+        Dictionary<string, CarUsageInfo> usages = new Dictionary<string, CarUsageInfo>();
+        public void RemoveUsage(string who) { lock (this) { usages.Remove(who); } }
         public void AddUsage(string who, CarUsageInfo usage)
         {
             lock (this)
-            { tinfos[who] = usage; }
+            { usages[who] = usage; }
         }
         public string printStatus()
         {
             lock (this)
-            { return string.Join("|", tinfos.Select(cinfo => cinfo.Key + "(" + (cinfo.Value.scheduling ? "S" : "") + (cinfo.Value.refreshing ? "R" : "") + ")")); }
+            { return string.Join("|", usages.Select(party => party.Key + "(" + (party.Value.scheduling ? "S" : "") + (party.Value.refreshing ? "R" : "") + ")")); }
         }
         /// <summary>
         /// Both flags are ANDed over all parties: with A(S,R) and B(R), printStatus shows
         /// "A(SR)|B(R)" and Get gives scheduling false, refreshing true. With no parties both are
         /// true, since All over an empty set is true.
         /// </summary>
-        public CarUsageInfo Get() { lock (this) { return new CarUsageInfo(tinfos.Values.All(p => p.scheduling), tinfos.Values.All(p => p.refreshing)); } }
+        public CarUsageInfo Get() { lock (this) { return new CarUsageInfo(usages.Values.All(p => p.scheduling), usages.Values.All(p => p.refreshing)); } }
     }
 }

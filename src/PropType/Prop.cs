@@ -107,22 +107,22 @@ namespace SimpleCore.PropType
             {
                 return;
             }
-            if (me == null)
+            if (typeName == null)
             {
-                me = GetType().Name;
+                typeName = GetType().Name;
             }
-            Diagnosis.Log(debug, $"{me}:{name}({id})");
+            Diagnosis.Log(debug, $"{typeName}:{name}({id})");
             debugQueue.Enqueue($"[{DateTime.Now}]{debug}");
             if (debugQueue.Count > 300)
             {
-                debugQueue.TryDequeue(out string q);
+                debugQueue.TryDequeue(out _);
             }
         }
 
         /// <summary>
         /// Type name, cached on first use by AppendDebug.
         /// </summary>
-        private string me;
+        private string typeName;
     }
 
     [PropType("Site")]
