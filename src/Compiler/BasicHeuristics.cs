@@ -74,8 +74,7 @@ namespace SimpleCore.Compiler
             // stat.previous is used without a null check, so this relies on being run only for
             // steps that have a predecessor.
             var from = stat.previous.CurrentSite;
-            var dd = LessMath.dist(from.x, from.y, stat.CurrentSite.x, stat.CurrentSite.y);
-            stat.price += (float)dd;
+            stat.price += (float)LessMath.dist(from.x, from.y, stat.CurrentSite.x, stat.CurrentSite.y);
         }
 
         public void TrafficPrepare()
@@ -179,8 +178,8 @@ namespace SimpleCore.Compiler
 
             bool sameDestConflict = false;
             bool routeDestConflict = false;
-            List<AbstractCar> cs = new List<AbstractCar>();
-            List<AbstractCar> cs2 = new List<AbstractCar>();
+            List<AbstractCar> sameDestCars = new List<AbstractCar>();
+            List<AbstractCar> routeDestCars = new List<AbstractCar>();
 
             Dictionary<AbstractCar, int> dests = new Dictionary<AbstractCar, int>();
 
@@ -203,12 +202,12 @@ namespace SimpleCore.Compiler
                 if (TrafficControl.IsPairAtomic(lastSite, plan.Destination.id) || Extras.EnvelopEngine.Test(SimpleLib.GetSite(lastSite),plan.usingCar,plan.Destination,ccar))
                 {
                     sameDestConflict = true;
-                    cs.Add(ccar);
+                    sameDestCars.Add(ccar);
                 }
 
 
 
-                (int carId, int holdId)? appended = attrIgnoreTargets == null ? default((int carId, int holdId)?) : attrIgnoreTargets.Cast<(int carId, int holdId)?>().FirstOrDefault(daa => daa.Value.carId == ccar.id);
+                (int carId, int holdId)? ignoreTarget = attrIgnoreTargets == null ? default((int carId, int holdId)?) : attrIgnoreTargets.Cast<(int carId, int holdId)?>().FirstOrDefault(target => target.Value.carId == ccar.id);
 
                 lock (ccar)
                 {
@@ -217,17 +216,17 @@ namespace SimpleCore.Compiler
                     // not touch the destination. The car's monitor is held while these lists are
                     // read.
                     var cHolds = ccar.status.holdingLocks.Concat(ccar.status.pendingLocks).Skip(Scene.conf.Search_RouteOnDestClearance);
-                    if (appended != null)
+                    if (ignoreTarget != null)
                     {
                         // When ignore targets are given, only the pending locks after the listed
                         // holdId are checked instead.
-                        cHolds = ccar.status.pendingLocks.Skip(ccar.status.pendingLocks.IndexOf(appended.Value.holdId) + 1);
+                        cHolds = ccar.status.pendingLocks.Skip(ccar.status.pendingLocks.IndexOf(ignoreTarget.Value.holdId) + 1);
                     }
 
                     if (cHolds.Any(p => TrafficControl.IsPairAtomic(p, plan.Destination.id)))
                     {
                         routeDestConflict = true;
-                        cs2.Add(ccar);
+                        routeDestCars.Add(ccar);
                     }
                 }
             }
@@ -241,13 +240,13 @@ namespace SimpleCore.Compiler
                 // throws when forbid_cross is not "true".
                 if (sameDestConflict)
                 {
-                    Console.WriteLine(" * Same destination confliction with:" + string.Join(",", cs.Select(p => p.id)));
-                    throw new DestinationSameException(cs.ToArray());
+                    Console.WriteLine(" * Same destination confliction with:" + string.Join(",", sameDestCars.Select(p => p.id)));
+                    throw new DestinationSameException(sameDestCars.ToArray());
                 }
                 if (routeDestConflict && !allowDestOnRoute)
                 {
-                    Console.WriteLine(" * Destination on other car's route confliction with:" + string.Join(",", cs2.Select(p => p.id)));
-                    throw new DestinationOnRouteException(cs2.ToArray());
+                    Console.WriteLine(" * Destination on other car's route confliction with:" + string.Join(",", routeDestCars.Select(p => p.id)));
+                    throw new DestinationOnRouteException(routeDestCars.ToArray());
                 }
             }
         }
@@ -261,41 +260,41 @@ namespace SimpleCore.Compiler
         [HeuristicDef]
         public bool ForbidRouteOnDestination(SegmentPlan.SearchStat stat)
         {
-            if (!ccarCache . TryGetValue(stat.CurrentSite.id, out var l))
+            if (!ccarCache . TryGetValue(stat.CurrentSite.id, out var conflicting))
             {
-                ccarCache[stat.CurrentSite.id] = l = dests.Where(p => TrafficControl.IsPairAtomic(stat.CurrentSite.id, p.Value) || Extras.EnvelopEngine.Test(SimpleLib.GetSite(stat.CurrentSite.id), plan.usingCar,SimpleLib.GetSite(p.Value),p.Key)).Select(p => p.Key).ToArray();
+                ccarCache[stat.CurrentSite.id] = conflicting = dests.Where(p => TrafficControl.IsPairAtomic(stat.CurrentSite.id, p.Value) || Extras.EnvelopEngine.Test(SimpleLib.GetSite(stat.CurrentSite.id), plan.usingCar,SimpleLib.GetSite(p.Value),p.Key)).Select(p => p.Key).ToArray();
             }
             // The block record is inherited from the previous step, so earlier conflicts stay with
             // every later state of this path.
-            RouteBlocked desc = stat.previous.tags.OfType<RouteBlocked>().FirstOrDefault();
+            RouteBlocked blocked = stat.previous.tags.OfType<RouteBlocked>().FirstOrDefault();
 
-            if (l.Any() || desc!=null)
+            if (conflicting.Any() || blocked!=null)
             {
-                if (l.Any())
+                if (conflicting.Any())
                 {
-                    // rc and myId are parallel arrays, and the newest entries go first. Example:
-                    // with sequence length 4, two new cars A and B, and an inherited rc=[C] with
-                    // myId=[2], the result is rc=[A,B,C] and myId=[4,4,2].
+                    // cars and steps are parallel arrays, and the newest entries go first.
+                    // Example: with sequence length 4, two new cars A and B, and an inherited
+                    // cars=[C] with steps=[2], the result is cars=[A,B,C] and steps=[4,4,2].
                     stat.priority -= 100;
-                    desc = new RouteBlocked
+                    blocked = new RouteBlocked
                     {
-                        rc = desc!=null?l.Concat(desc.rc).ToArray():l,
-                        myId = desc != null ? Enumerable.Repeat(stat.sequence.Length, l.Length).Concat(desc.myId).ToArray() : Enumerable.Repeat(stat.sequence.Length, l.Length).ToArray()
+                        cars = blocked!=null?conflicting.Concat(blocked.cars).ToArray():conflicting,
+                        steps = blocked != null ? Enumerable.Repeat(stat.sequence.Length, conflicting.Length).Concat(blocked.steps).ToArray() : Enumerable.Repeat(stat.sequence.Length, conflicting.Length).ToArray()
                     };
                 }
-                // Only the current step's entries, the first l.Length, are checked. A car blocks
-                // when the step index minus its pending lock count exceeds the clearance, e.g. 4 -
-                // 1 > 2.
-                if(stat.CurrentSite == plan.Destination && Enumerable.Range(0, l.Length).Any(p => desc.myId[p] - desc.rc[p].status.pendingLocks.Length > Scene.conf.Search_RouteOnDestClearance))
+                // Only the current step's entries, the first conflicting.Length, are checked. A car
+                // blocks when the step index minus its pending lock count exceeds the clearance,
+                // e.g. 4 - 1 > 2.
+                if(stat.CurrentSite == plan.Destination && Enumerable.Range(0, conflicting.Length).Any(p => blocked.steps[p] - blocked.cars[p].status.pendingLocks.Length > Scene.conf.Search_RouteOnDestClearance))
                 {
                     // Once a plan already has results, this path is only pruned; otherwise the
                     // search fails with the blocking cars.
                     if (plan.ResultNumber > 0) return false;
 
-                    Console.WriteLine($" * {plan.usingCar.id} stucked to {plan.Destination.id}, confliction with:{string.Join(",",desc.rc.Select(p=>$"{p.id}@{p.GetLastSite()}"))}");
-                    throw new DestinationBlockedException(desc.rc.ToArray());
+                    Console.WriteLine($" * {plan.usingCar.id} stucked to {plan.Destination.id}, confliction with:{string.Join(",",blocked.cars.Select(p=>$"{p.id}@{p.GetLastSite()}"))}");
+                    throw new DestinationBlockedException(blocked.cars.ToArray());
                 }
-                stat.tags.Add(desc);
+                stat.tags.Add(blocked);
             }
 
             
@@ -305,8 +304,8 @@ namespace SimpleCore.Compiler
         
         class RouteBlocked
         {
-            public AbstractCar[] rc;
-            public int[] myId;
+            public AbstractCar[] cars;
+            public int[] steps;
         }
 
         public bool PreferDetouringIfBlocked = true;

@@ -210,8 +210,7 @@ namespace SimpleCore.Compiler
             var err = c.status.programs.forecasted.Where( p => p.status.state == StatusEnum.Error ).ToArray();
 
             if( err.Length != 0 ) {
-                string s1 = $"program {name} not allowed, car {c.name}({c.id}) has error script:[{string.Join( ",", err.Select( p => p.name ) )}]"; 
-                c.AppendDebug( s1, "S" );
+                c.AppendDebug( $"program {name} not allowed, car {c.name}({c.id}) has error script:[{string.Join( ",", err.Select( p => p.name ) )}]", "S" );
 
                 return (false, err);
             }
@@ -365,9 +364,9 @@ namespace SimpleCore.Compiler
             }
             // Keeps the ids at indices 2, 4, 6 and so on. Example: [A, t1, B, t2, C] becomes [B,
             // C].
-            var routeAfterEscape = escapePlan?.segments.Select( p => p.id ).Skip( 2 ).TakeEvery( 2 ).ToArray()
+            var escapeRoute = escapePlan?.segments.Select( p => p.id ).Skip( 2 ).TakeEvery( 2 ).ToArray()
                 ?? Array.Empty<int>();
-            var escaping = TrafficControl.RemoveNonstopSites( routeAfterEscape );
+            var escaping = TrafficControl.RemoveNonstopSites( escapeRoute );
 
             var aomap = new Dictionary<int, TrafficControl.AccessOrder>();
 
@@ -377,7 +376,7 @@ namespace SimpleCore.Compiler
             }
 
             var started = false;
-            var poses = new List<Prop>();
+            var joined = new List<Prop>();
             // Joins all plans into one segment list, skipping null or empty plans and dropping the
             // first segment of every plan after the first non-empty one.
             for( int i = 0; i < plans.Length; i++ ) {
@@ -385,20 +384,20 @@ namespace SimpleCore.Compiler
                     continue;
                 }
                 for( int k = started ? 1 : 0; k < plans[ i ].segments.Count; k++ ) {
-                    poses.Add( plans[ i ].segments[ k ] );
+                    joined.Add( plans[ i ].segments[ k ] );
                 }
                 started = true;
             }
 
             // Same index pattern as the escape route, applied to the joined segments.
-            var route = poses.Select( p => p.id ).Skip( 2 ).TakeEvery( 2 ).ToArray();
+            var route = joined.Select( p => p.id ).Skip( 2 ).TakeEvery( 2 ).ToArray();
             segs = TrafficControl.RemoveNonstopSites( route );
 
             // syncForecastSequence is held from the access-order snapshot through the commit, and
             // syncTrafficSequence is taken only for the short reads and writes of car state.
             lock( SegmentPlan.syncForecastSequence ) {
                 int si;
-                int si1;
+                int trapSite;
                 int[] pendings;
                 lock( TrafficControl.syncTrafficSequence ) {
                     // The anchor must be among the car's pending locks and not the last one,
@@ -411,7 +410,7 @@ namespace SimpleCore.Compiler
                         throw new Exception( $"Try Hijack from {hijackingSite}, which is the end of previous route. Just queue!" );
                     }
 
-                    si1 = car.status.pendingLocks[ si + 1 ];
+                    trapSite = car.status.pendingLocks[ si + 1 ];
                     
                     // The new pending list keeps the car's locks up to and including the anchor,
                     // then adds the new route and the escape sites.
@@ -451,8 +450,8 @@ namespace SimpleCore.Compiler
                     ReachabilityEngine.ProcessPlanReachability( this, pln );
                 }
                 // Pose and shape are read before the escape plan is processed.
-                var pse1 = cpTags.Get<EnvelopEngine.CarPose>();
-                var shs1 = cpTags.Get<EnvelopEngine.CarShape>();
+                var curPose = cpTags.Get<EnvelopEngine.CarPose>();
+                var curShape = cpTags.Get<EnvelopEngine.CarShape>();
 
                 if( escapePlan != null ) {
                     EnvelopEngine.ProcessPlanEnvelope( this, escapePlan );
@@ -482,10 +481,10 @@ namespace SimpleCore.Compiler
                 }
 
                 lock( TrafficControl.syncTrafficSequence ) {
-                    // The car may have moved on during the forecast, so the trap site si1 is
+                    // The car may have moved on during the forecast, so the trap site is
                     // looked up again; -1 means it was already passed, and the program becomes
                     // Obsolete.
-                    var nsi = car.status.pendingLocks.IndexOf( si1 );
+                    var nsi = car.status.pendingLocks.IndexOf( trapSite );
                     if( nsi == -1 ) {
                         status.state = StatusEnum.Obsolete;
                         throw new Exception( $"Hijacking from {hijackingSite} is too late" );
@@ -504,19 +503,19 @@ namespace SimpleCore.Compiler
                         if( TrafficControl.accessOrders.TryGetValue( pt, out var ao ) ) {
                             var nmat = aomap[ c.id ].mat;
                             // The matrix is 1024 by 1024, with the row taken from the lower-id
-                            // car. Example: this car id 3 and other id 7 (u true), my1 = 5 and n1
+                            // car. Example: this car id 3 and other id 7 (u true), my = 5 and other
                             // = 9 give 5 * 1024 + 9 = 5129.
-                            int aai( int my1, int n1 ) => !u ? n1 * 1024 + my1 : my1 * 1024 + n1;
+                            int matIndex( int my, int other ) => !u ? other * TrafficControl.AoSZ + my : my * TrafficControl.AoSZ + other;
                             // si belongs to the lower-id car. Indices walk backwards through the
                             // held locks and wrap through & 1023, so 0 steps to 1023.
                             for( int i = 0, ix = u ? ao.si : ao.sj ; i < car.status.holdingLocks.Length; i++ ) {
                                 for( int j = 0, jx = u ? ao.sj : ao.si ; j < c.status.holdingLocks.Length; j++ ) {
-                                    if( ( nmat[ aai( ix, jx ) ] & 4 ) == 0 ) {
+                                    if( ( nmat[ matIndex( ix, jx ) ] & 4 ) == 0 ) {
                                         throw new Exception( $"Internal state inconsistent after forecast, try again later." );
                                     }
-                                    jx = ( jx - 1 ) & 1023;
+                                    jx = ( jx - 1 ) & TrafficControl.AoMsk;
                                 }
-                                ix = ( ix - 1 ) & 1023;
+                                ix = ( ix - 1 ) & TrafficControl.AoMsk;
                             }
                             fixAccessOrders.Add( () => ao.mat = nmat );
                         }
@@ -524,17 +523,17 @@ namespace SimpleCore.Compiler
 
                     fixAccessOrders.ForEach( p => p() );
 
-                    car.AppendDebug( $"Hijacker {name}({id}) set trap for {car.name}({car.id}) @ {si1}", "S" );
+                    car.AppendDebug( $"Hijacker {name}({id}) set trap for {car.name}({car.id}) @ {trapSite}", "S" );
 
                     lock( hlsLock ) {
-                        hijackingList = hijackingList.Append( (this, si1) ).ToArray();
+                        hijackingList = hijackingList.Append( (this, trapSite) ).ToArray();
                     }
 
                     car.escapePlan = escapePlan;
 
                     if( Scene.conf.useEnvelope ) {
-                        car._latestPose = pse1;
-                        car._latestShape = shs1;
+                        car._latestPose = curPose;
+                        car._latestShape = curShape;
                     }
                     {
                         // pendingCut counts pending locks from the trap site on, and envCut adds
@@ -547,7 +546,7 @@ namespace SimpleCore.Compiler
                         // during the forecast have already left the pending list.
                         car.status.pendingLocks = car.status.pendingLocks.Take( nsi ).Concat( segs ).ToArray();
                         {
-                            var scopeAt = car.status.seqScope.IndexOf( si1 );
+                            var scopeAt = car.status.seqScope.IndexOf( trapSite );
                             // The scope is cut at the trap site and continued with the unfiltered
                             // route.
                             car.status.seqScope = car.status.seqScope.Take( scopeAt ).Concat( route ).ToArray();
@@ -650,10 +649,9 @@ namespace SimpleCore.Compiler
             if( onlock ) {
                 seqActions = seqActions.Select( p => (p.Item1 - 1, p.Item2, p.Item3) ).ToList();
             }
-            var p2 = plans[ 0 ].usingCar.status.holdingLocks;
-            for( int i = 0; i < p2.Length; i++ ) {
-                int pos = p2[ i ];
-                invokeActions( pos, i );
+            var held = plans[ 0 ].usingCar.status.holdingLocks;
+            for( int i = 0; i < held.Length; i++ ) {
+                invokeActions( held[ i ], i );
             }
         }
 

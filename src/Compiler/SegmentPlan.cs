@@ -241,9 +241,7 @@ public class SegmentPlan : Prop
         // any program exists.
         var script = GetScript();
 
-        CarProgram result;
-
-        var cp = result = new()
+        CarProgram result = new()
         {
             plans = new[]
 
@@ -460,12 +458,12 @@ public class SegmentPlan : Prop
         /// </summary>
         public int CompareTo(object obj)
         {
-            var obj_searchStat = (SearchStat)obj;
+            var other = (SearchStat)obj;
 
             return Math.Sign(
-                obj_searchStat.priority == priority
-                    ? price - ((SearchStat)obj).price
-                    : obj_searchStat.priority - priority);
+                other.priority == priority
+                    ? price - other.price
+                    : other.priority - priority);
         }
     }
 
@@ -540,10 +538,6 @@ public class SegmentPlan : Prop
 
             Source = Src;
 
-            // Static list of heuristic container types found in this assembly, shared by all
-            // plans.
-            var heuristics = Heuristics;
-
             var PreSelectors = new List<(MethodInfo method, Func<SearchStat, bool> test, string name)>();
 
             var Pricers = new List<(MethodInfo method, Action<SearchStat> set, string name)>();
@@ -566,7 +560,9 @@ public class SegmentPlan : Prop
 
                 PostSelectors.Clear();
 
-                foreach (var it in heuristics)
+                // Heuristics is the static list of container types found in this assembly, shared
+                // by all plans.
+                foreach (var it in Heuristics)
                 {
                     var obj = it.GetConstructors()[0].Invoke(Array.Empty<object>());
 
@@ -896,23 +892,23 @@ public class SegmentPlan : Prop
         // Elapsed stopwatch ticks are converted to milliseconds through Stopwatch.Frequency.
         Finish:
 
-            var hresult_time = (G.watch.ElapsedTicks - start) * 1000.0 / Stopwatch.Frequency;
+            var elapsedMs = (G.watch.ElapsedTicks - start) * 1000.0 / Stopwatch.Frequency;
 
             // worstMs and previousWorst are static, so they record the slowest search over every
             // plan in the process.
-            if (worstMs < hresult_time)
+            if (worstMs < elapsedMs)
 
             {
-                worstMs = (float)hresult_time;
+                worstMs = (float)elapsedMs;
 
-                previousWorst = $"{name}({Source.id}>{Destination.id}:{hresult_time:0}ms)";
+                previousWorst = $"{name}({Source.id}>{Destination.id}:{elapsedMs:0}ms)";
             }
 
-            Scene.conf.status.searchingStat = $"{previousWorst},cur:{name}({Source.id}>{Destination.id}:{hresult_time:0}ms)";
+            Scene.conf.status.searchingStat = $"{previousWorst},cur:{name}({Source.id}>{Destination.id}:{elapsedMs:0}ms)";
 
             // Exponential moving average with weight 0.05: an average of 10 ms and a 30 ms search
             // give 9.5 + 1.5 = 11 ms.
-            Scene.conf.status.avgRouteFinding = (float)((Scene.conf.status.avgRouteFinding * 0.95f) + (hresult_time * 0.05f));
+            Scene.conf.status.avgRouteFinding = (float)((Scene.conf.status.avgRouteFinding * 0.95f) + (elapsedMs * 0.05f));
 
             // With no result, the rejection counts and the active heuristic names are printed, and
             // the counts travel on in RouteNotFoundException.
@@ -940,7 +936,7 @@ public class SegmentPlan : Prop
             // another search as an escape plan.
             var rs = resultnodes.Dequeue();
 
-            Console.WriteLine($"- Plan {this.name} final Price={rs.price:0.00}, time={hresult_time:0.0}ms");
+            Console.WriteLine($"- Plan {this.name} final Price={rs.price:0.00}, time={elapsedMs:0.0}ms");
 
             result = rs;
 
@@ -1045,18 +1041,18 @@ public class SegmentPlan : Prop
     {
         var mplan = new SegmentPlan();
 
-        var flag = false;
+        var started = false;
 
         for (var i = 0; i < plans.Length; i++)
         {
             if (plans[i] != null && plans[i].segments.Count != 0)
             {
-                for (var k = flag ? 1 : 0; k < plans[i].segments.Count; k++)
+                for (var k = started ? 1 : 0; k < plans[i].segments.Count; k++)
                 {
                     mplan.segments.Add(plans[i].segments[k]);
                 }
 
-                flag = true;
+                started = true;
 
                 mplan.usingCar = plans[i].usingCar;
             }
@@ -1194,8 +1190,9 @@ public class SegmentPlan : Prop
 
         var currentQueueLen = usingCar.status.pendingLocks.Length + usingCar.status.holdingLocks.Length;
 
-        // A total of held, pending and new locks above 1024 is treated as an error.
-        if (currentQueueLen + pending.Length > 1024)
+        // A total of held, pending and new locks above the access-order ring size is treated as an
+        // error.
+        if (currentQueueLen + pending.Length > TrafficControl.AoSZ)
         {
             D.Throw($"car {usingCar.name}({usingCar.id}) plans too many segments, original={currentQueueLen}, new={pending.Length}");
         }
@@ -1219,9 +1216,9 @@ public class SegmentPlan : Prop
 
         // Escape site ids are derived the same way as segid and pending; without an escape plan
         // both are empty.
-        var omitseg = escapePlan?.segments.Select(static p => p.id).Skip(2).TakeEvery(2).ToArray() ?? [ ];
+        var escapeSites = escapePlan?.segments.Select(static p => p.id).Skip(2).TakeEvery(2).ToArray() ?? [ ];
 
-        var escape = TrafficControl.RemoveNonstopSites(omitseg);
+        var escape = TrafficControl.RemoveNonstopSites(escapeSites);
 
         usingCar.AppendDebug($"Start forecast {scriptInfo}, from {segments[0].id}->{segments.Last().id}"
 
@@ -1257,7 +1254,7 @@ public class SegmentPlan : Prop
 
         lock (syncForecastSequence)
         {
-            Task result1;
+            Task forecastTask;
 
             try
             {
@@ -1301,14 +1298,14 @@ public class SegmentPlan : Prop
 
                     var pendings = usingCar.status.pendingLocks.Concat(pending).ToArray();
 
-                    var curholds = usingCar.status.holdingLocks.Last();
+                    var lastHeld = usingCar.status.holdingLocks.Last();
 
-                    var destroySeq = usingCar.status.seqScope.Concat(segid).ToArray();
+                    var extendedScope = usingCar.status.seqScope.Concat(segid).ToArray();
 
                     // The scope is the car's existing seqScope plus segid, prefixed with the last
                     // held lock unless it already starts with it. Held [.., 3], scope [] and segid
                     // [4, 6] give [3, 4, 6].
-                    var seqscope = (destroySeq.Length == 0 || destroySeq[0] != curholds) ? new[] { curholds }.Concat(destroySeq).ToArray() : destroySeq;
+                    var seqscope = (extendedScope.Length == 0 || extendedScope[0] != lastHeld) ? new[] { lastHeld }.Concat(extendedScope).ToArray() : extendedScope;
 
                     TrafficControl.ApplyNonstopAuxConflicts(usingCar, cp, seqscope);
 
@@ -1322,7 +1319,7 @@ public class SegmentPlan : Prop
                     // The callback gives ForecastTraffic the whole lock queue plus escape sites,
                     // and the index of the last pending lock. Pendings [4, 6] and escape [8] give
                     // ([4, 6, 8], 1).
-                    result1 = TrafficControl.ForecastTraffic(usingCar, pendingAux, scriptInfo, cp, () => (pendings.Concat(escape).ToArray(), pendings.Length - 1));
+                    forecastTask = TrafficControl.ForecastTraffic(usingCar, pendingAux, scriptInfo, cp, () => (pendings.Concat(escape).ToArray(), pendings.Length - 1));
                 }
             }
             catch (Exception ex)
@@ -1351,7 +1348,7 @@ public class SegmentPlan : Prop
             {
                 // Waits for the traffic forecast; its failure arrives as an AggregateException
                 // handled below.
-                result1.Wait();
+                forecastTask.Wait();
 
                 lock (TrafficControl.syncTrafficSequence)
                 {

@@ -118,9 +118,8 @@ namespace SimpleCore.Compiler {
                 }
             }
 
-            Dictionary<string, object> siteBag;
             // Converted string fields come from the original site, not from the alternate.
-            siteBag = fType != null ? StringDictConvert.ConvertToDict(site.fields, fType) : new Dictionary<string, object>();
+            Dictionary<string, object> siteBag = fType != null ? StringDictConvert.ConvertToDict(site.fields, fType) : new Dictionary<string, object>();
             // Only fields marked FieldMember are copied; they overwrite converted entries of the
             // same name.
             foreach (var m in trueSite.GetType().GetFields()) {
@@ -143,8 +142,7 @@ namespace SimpleCore.Compiler {
         /// non-empty, or First throws.
         /// </summary>
         internal static Dictionary<string, object> genPlanBag(SegmentPlan plan, Type fType, int i, FieldParser fp) {
-            Dictionary<string, object> planBag;
-            planBag = fType != null ? StringDictConvert.ConvertToDict(plan.fields, fType) : new Dictionary<string, object>();
+            Dictionary<string, object> planBag = fType != null ? StringDictConvert.ConvertToDict(plan.fields, fType) : new Dictionary<string, object>();
             planBag["segN"] = plan.segments.Count;
             planBag["curSeg"] = i;
             planBag["src"] = plan.segments.First().id;
@@ -161,8 +159,7 @@ namespace SimpleCore.Compiler {
         /// </summary>
         internal static Dictionary<string, object> genCarBag(Type fType, int id, FieldParser fp) {
             var car = SimpleLib.GetCar(id);
-            Dictionary<string, object> carBag;
-            carBag = fType != null ? StringDictConvert.ConvertToDict(car.fields, fType) : new Dictionary<string, object>();
+            Dictionary<string, object> carBag = fType != null ? StringDictConvert.ConvertToDict(car.fields, fType) : new Dictionary<string, object>();
             carBag["id"] = id;
             foreach (var m in car.GetType().GetFields()) {
                 carBag[m.Name] = m.GetValue(car);
@@ -178,8 +175,7 @@ namespace SimpleCore.Compiler {
         /// parser.
         /// </summary>
         internal static Dictionary<string, object> genTrackBag(Track track, Type fType, FieldParser fp) {
-            Dictionary<string, object> trackBag;
-            trackBag = fType != null ? StringDictConvert.ConvertToDict(track.fields, fType) : new Dictionary<string, object>();
+            Dictionary<string, object> trackBag = fType != null ? StringDictConvert.ConvertToDict(track.fields, fType) : new Dictionary<string, object>();
             foreach (var m in track.GetType().GetFields()) {
                 if (m.GetCustomAttribute<FieldMember>() != null) {
                     trackBag[m.Name] = m.GetValue(track);
@@ -242,7 +238,7 @@ namespace SimpleCore.Compiler {
                 // A non-bool result, such as a string or a number, is reported and rethrown like a
                 // script error.
                 res = engine.ExecuteExpression(settings.useVerb);
-                if (!(res is bool A)) throw new System.Exception($"Verb:{settings.useVerb} = {res}, is not a bool");
+                if (!(res is bool)) throw new System.Exception($"Verb:{settings.useVerb} = {res}, is not a bool");
             } catch (Exception ex) {
                 Console.WriteLine("verb "+settings.useVerb+" evaluate error, ex="+ExceptionFormatter.FormatEx(ex));
                 throw ex;
@@ -309,7 +305,7 @@ namespace SimpleCore.Compiler {
             object res;
             try {
                 res = engine.ExecuteExpression(settings.useVerb);
-                if (!(res is bool A)) throw new System.Exception($"Verb:{settings.useVerb} = {res}, is not a bool");
+                if (!(res is bool)) throw new System.Exception($"Verb:{settings.useVerb} = {res}, is not a bool");
             } catch (Exception ex) {
                 Console.WriteLine("verb " + settings.useVerb + " evaluate error, ex=" + ExceptionFormatter.FormatEx(ex));
                 throw ex;

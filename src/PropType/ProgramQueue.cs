@@ -61,8 +61,8 @@ namespace SimpleCore.PropType
                 // The async void watcher runs synchronously up to its first await, so it reads
                 // task while the lock is held. Its exceptions are swallowed, so the caller never
                 // sees its failures.
-                _();
-                async void _()
+                WatchStart();
+                async void WatchStart()
                 {
                     try
                     {

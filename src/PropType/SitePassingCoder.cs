@@ -50,22 +50,22 @@ namespace SimpleCore.PropType
             // priority over queue fields.
             foreach (var front in site.fields.Where(p => p.Key.Contains("codePass_")).ToArray())
             {
-                var fr = front.Key.Replace("codePass_", "").Split(new string[] { "_to_" }, StringSplitOptions.RemoveEmptyEntries);
-                if (fr.Length != 2) continue;
-                if (!int.TryParse(fr[0], out var fro)) continue;
-                if (!int.TryParse(fr[1], out var to)) continue;
-                if (plan.segments[i - 1].id != fro) continue;
+                var ends = front.Key.Replace("codePass_", "").Split(new string[] { "_to_" }, StringSplitOptions.RemoveEmptyEntries);
+                if (ends.Length != 2) continue;
+                if (!int.TryParse(ends[0], out var from)) continue;
+                if (!int.TryParse(ends[1], out var to)) continue;
+                if (plan.segments[i - 1].id != from) continue;
                 if (plan.segments[i + 1].id != to) continue;
                 plan.codeArr[i] = "agv.Wait();" + front.Value + ";";
                 return true;
             }
             foreach (var front in site.fields.Where(p => p.Key.Contains("codeQueue_")).ToArray())
             {
-                var fr = front.Key.Replace("codeQueue_", "").Split(new string[] { "_to_" }, StringSplitOptions.RemoveEmptyEntries);
-                if (fr.Length != 2) continue;
-                if (!int.TryParse(fr[0], out var fro)) continue;
-                if (!int.TryParse(fr[1], out var to)) continue;
-                if (plan.segments[i - 1].id != fro) continue;
+                var ends = front.Key.Replace("codeQueue_", "").Split(new string[] { "_to_" }, StringSplitOptions.RemoveEmptyEntries);
+                if (ends.Length != 2) continue;
+                if (!int.TryParse(ends[0], out var from)) continue;
+                if (!int.TryParse(ends[1], out var to)) continue;
+                if (plan.segments[i - 1].id != from) continue;
                 if (plan.segments[i + 1].id != to) continue;
                 // A field value of "x()" gives "agv.Queue(()=>{},()=>{ x() ;});".
                 plan.codeArr[i] = @"agv.Queue(()=>{},()=>{ " + front.Value + @" ;});";

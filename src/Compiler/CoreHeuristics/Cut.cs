@@ -142,15 +142,14 @@ namespace SimpleCore.Compiler.CoreHeuristics {
         /// </summary>
         [HeuristicDef(role = HeuristicDef.HType.PostSelect)]
         public bool CutOp(SegmentPlan.SearchStat stat) {
-            var o = stat.CurrentSite.id;
-            var p = Math.Round(stat.price / Scene.conf.Search_DistanceSlot);
+            var siteId = stat.CurrentSite.id;
             // A route over an edge already taken from a cut site is rejected before it is counted
             // or recorded.
-            var cc = (stat.previous.CurrentSite.id, o);
-            if (cut.Contains(cc)) {
+            var edge = (stat.previous.CurrentSite.id, siteId);
+            if (cut.Contains(edge)) {
                 return false;
             }
-            if (ptRestriction.TryGetValue(o, out CVisit visitor)) {
+            if (ptRestriction.TryGetValue(siteId, out CVisit visitor)) {
                 // At the cap, a route survives only if it is within PRICE_RANGE of the best price.
                 // It must also pass at least one site that is unrecorded or recorded at no lower
                 // price. An empty sequence makes All true, so such a route is dropped at the cap.
@@ -165,8 +164,8 @@ namespace SimpleCore.Compiler.CoreHeuristics {
                 // Stores the whole route's price against each site it passes, keeping the minimum
                 // per site.
                 foreach (var i in stat.sequence) {
-                    if (visitor.site_prices.TryGetValue(i, out var cp)) {
-                        visitor.site_prices[i] = Math.Min(cp, stat.price);
+                    if (visitor.site_prices.TryGetValue(i, out var price)) {
+                        visitor.site_prices[i] = Math.Min(price, stat.price);
                     } else {
                         visitor.site_prices[i] = stat.price;
                     }
@@ -176,22 +175,22 @@ namespace SimpleCore.Compiler.CoreHeuristics {
             } else {
                 // First route to this site; CVisit's constructor already counts it as one visit, and
                 // its price is the best so far.
-                ptRestriction[o] = new CVisit { minPrice = stat.price };
+                ptRestriction[siteId] = new CVisit { minPrice = stat.price };
                 foreach (var i in stat.sequence) {
-                    ptRestriction[o].site_prices[i] = stat.price;
+                    ptRestriction[siteId].site_prices[i] = stat.price;
                 }
             }
 
             // Marks this site as a cut point and lowers the route's priority.
             if (stat.CurrentSite.fields.ContainsKey("cut") || filled.Contains(stat.previous.CurrentSite.id)) {
-                csite.Add(o);
+                csite.Add(siteId);
                 stat.priority--;
             }
 
             // Only edges leaving a cut site are tracked: the first route over such an edge records
             // it, and later ones are rejected above.
-            if (csite.Contains(cc.Item1)) {
-                cut.Add(cc);
+            if (csite.Contains(edge.Item1)) {
+                cut.Add(edge);
             }
 
             return true;
