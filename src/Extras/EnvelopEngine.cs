@@ -583,14 +583,14 @@ namespace SimpleCore.Extras
                 return;
 
             var t0 = G.watch.ElapsedMilliseconds;
-            var sep = new EnvelopEngine()
+            var engine = new EnvelopEngine()
             {
                 cp = cp,
                 plan = plan
             };
             // DrawEnvelopes copies the tagged pose and shape, so the tag objects themselves are
             // not moved by the sweep.
-            var (latestPose, latestShape, eqs) = sep.DrawEnvelopes(cp.cpTags.Get<CarPose>(), cp.cpTags.Get<CarShape>());
+            var (latestPose, latestShape, eqs) = engine.DrawEnvelopes(cp.cpTags.Get<CarPose>(), cp.cpTags.Get<CarShape>());
 
             // Reset after drawing, so the logged isec counts only the rectangle tests made during
             // the conflict check on this thread.
@@ -625,7 +625,7 @@ namespace SimpleCore.Extras
                     continue;
 
                 int[] allSites;
-                EnvelopeQuads[] EnvelopeOfCar;
+                EnvelopeQuads[] carEnvelopes;
                 // The lock covers only the snapshot of the other car's sites and envelopes; the
                 // intersection tests below run on these copies without holding it.
                 lock (TrafficControl.syncTrafficSequence)
@@ -633,17 +633,17 @@ namespace SimpleCore.Extras
                     // Reserved sites in order: held locks, then pending locks, then escape sites
                     // if any.
                     allSites = car.status.holdingLocks.Concat(car.status.pendingLocks).Concat(car.status.escape ?? Array.Empty<int>()).ToArray();
-                    EnvelopeOfCar = car.envelops.ToArray();
+                    carEnvelopes = car.envelops.ToArray();
 
                     if (allSites.Length == 0)
                         continue;
 
                     // Consistency check for the interleaved layout; 3 sites call for at least 5
                     // envelopes. Arrays of zero or one entry are not checked here.
-                    if (EnvelopeOfCar.Length < allSites.Length * 2 - 1 && EnvelopeOfCar.Length > 1)
+                    if (carEnvelopes.Length < allSites.Length * 2 - 1 && carEnvelopes.Length > 1)
                     {
                         D.Throw($"{car.name}({car.id}) envelope state wrong, " +
-                            $"envelop has {EnvelopeOfCar.Length} segments but holding+pending+escape has {allSites.Length} sites, ",
+                            $"envelop has {carEnvelopes.Length} segments but holding+pending+escape has {allSites.Length} sites, ",
                             car);
                     }
                 }
@@ -658,7 +658,7 @@ namespace SimpleCore.Extras
                     { // index a -> item index (i + ai*2)
                         if (ai > 0)
                         {
-                            if (EnvelopEngine.EnvelopeQuads.IsIntersected(EnvelopeOfCar[bi], envelopes[i]))
+                            if (EnvelopEngine.EnvelopeQuads.IsIntersected(carEnvelopes[bi], envelopes[i]))
                             {
                                 // Looks up the track id that connects the previous and current
                                 // reserved sites; when GetTrack gives null for it, the id-based
@@ -697,7 +697,7 @@ namespace SimpleCore.Extras
                             bi++;
                         }
                         // Site envelope of the other car, at index 2ai.
-                        if (EnvelopEngine.EnvelopeQuads.IsIntersected(EnvelopeOfCar[bi], envelopes[i]))
+                        if (EnvelopEngine.EnvelopeQuads.IsIntersected(carEnvelopes[bi], envelopes[i]))
                         {
                             var site = SimpleLib.GetSite(allSites[ai]);
                             if (seg is Site s)
@@ -742,7 +742,6 @@ namespace SimpleCore.Extras
             {
                 Scene.currentScene.tags.Add(new DeterministicEnvelopes());
             }
-            var det = Scene.currentScene.tags.Get<DeterministicEnvelopes>();
 
 
             var siteEnveloper = new List<(SiteEnveloper, int)>();
@@ -765,12 +764,12 @@ namespace SimpleCore.Extras
 
                 if (seg is Site site)
                 {
-                    foreach (var s3t in siteEnvelopers)
+                    foreach (var enveloper in siteEnvelopers)
                     {
                         // The drawer wraps each sampled footprint in a Rectangle. Returning true
                         // means this segment is finished and lower-priority envelopers are
                         // skipped.
-                        if (s3t.Item1(site, i, (fs) =>
+                        if (enveloper.Item1(site, i, (fs) =>
                         {
                             rects.Add(new Rectangle(fs, color));
                         }))
@@ -790,15 +789,12 @@ namespace SimpleCore.Extras
                     // A track segment must sit between two site segments: the cast fails if a
                     // neighbour is not a Site, and indexing fails if the track is first or last in
                     // the plan.
-                    var site3 = (Site)plan.segments[i - 1];
-                    var site4 = (Site)plan.segments[i + 1];
+                    var src = (Site)plan.segments[i - 1];
+                    var dst = (Site)plan.segments[i + 1];
 
-                    var siteA = SimpleLib.GetSite(track.siteA);
-                    var siteB = SimpleLib.GetSite(track.siteB);
-                    var p = (siteA.x, siteA.y, (float)(Math.Atan2(siteB.y - siteA.y, siteB.x - siteA.x) / Math.PI * 180));
-                    foreach (var a4t in trackEnvelopers)
+                    foreach (var enveloper in trackEnvelopers)
                     {
-                        if (a4t.Item1(track, site3, site4, i, (fs) =>
+                        if (enveloper.Item1(track, src, dst, i, (fs) =>
                         {
                             rects.Add(new Rectangle(fs, color));
                         }))
@@ -806,11 +802,11 @@ namespace SimpleCore.Extras
                     }
                     // For a track, the pose is checked against the destination site that follows
                     // it.
-                    if (LessMath.dist(pose.x, pose.y, site4.x,site4.y) > Scene.conf.envelopDrawRange && !site4.fields.ContainsKey("nop"))
+                    if (LessMath.dist(pose.x, pose.y, dst.x,dst.y) > Scene.conf.envelopDrawRange && !dst.fields.ContainsKey("nop"))
                     {
-                        D.Throw($"Suspicious envelope draw for track {track.id}({i}-th seg) stopping on {site4.id}, " +
+                        D.Throw($"Suspicious envelope draw for track {track.id}({i}-th seg) stopping on {dst.id}, " +
                             $"current pose at {pose.x}, {pose.y}, " +
-                            $"distance={LessMath.dist(pose.x, pose.y, site4.x, site4.y):.0}>{Scene.conf.envelopDrawRange:.0}", null);
+                            $"distance={LessMath.dist(pose.x, pose.y, dst.x, dst.y):.0}>{Scene.conf.envelopDrawRange:.0}", null);
                     }
                 }
                 else
@@ -838,15 +834,13 @@ namespace SimpleCore.Extras
 
             foreach (var att in car.GetType().GetCustomAttributes<SiteEnvelopeAttribute>().OrderByDescending(p => p.priority))
             {
-                var tatt = att;
                 // The lambda reads the pose and shape fields at call time, so it passes the live
                 // working objects.
-                siteEnvelopers.Add((new SiteEnveloper((site, i, d) => { return SiteEnvelope(site, i, tatt, d, pose, shape); }), tatt.priority));
+                siteEnvelopers.Add((new SiteEnveloper((site, i, d) => { return SiteEnvelope(site, i, att, d, pose, shape); }), att.priority));
             }
             foreach (var att in car.GetType().GetCustomAttributes<TrackEnvelopeAttribute>().OrderByDescending(p => p.priority))
             {
-                var tatt = att;
-                trackEnvelopers.Add((new TrackEnveloper((track, src, dst, i, d) => { return TrackEnvelope(track, src, dst, i, tatt, d, pose, shape); }), tatt.priority));
+                trackEnvelopers.Add((new TrackEnveloper((track, src, dst, i, d) => { return TrackEnvelope(track, src, dst, i, att, d, pose, shape); }), att.priority));
             }
 
 
@@ -856,14 +850,14 @@ namespace SimpleCore.Extras
                 // is shared across all site segments.
                 var ins = Activator.CreateInstance(cla);
                 // The definition class must expose public fields named site and usingCar; both are
-                // set before each call to Vw.
+                // set before each call to RunEnveloper.
                 var fSite = ins.GetType().GetField("site");
                 var fUCar = ins.GetType().GetField("usingCar");
                 siteEnvelopers.Add((new SiteEnveloper((site, i, drawer) =>
                 {
                     fUCar.SetValue(ins, car);
                     fSite.SetValue(ins, site);
-                    return Vw(ins as Enveloper, drawer, i);
+                    return RunEnveloper(ins as Enveloper, drawer, i);
                 })
                     , (ins as Enveloper).priority
                  ));
@@ -885,7 +879,7 @@ namespace SimpleCore.Extras
                     fSrc.SetValue(ins, src);
                     fDst.SetValue(ins, dst);
                     fTrack.SetValue(ins, track);
-                    return Vw(ins as Enveloper, drawer, i);
+                    return RunEnveloper(ins as Enveloper, drawer, i);
                 })
                     , (ins as Enveloper).priority
                  ));
@@ -1287,10 +1281,10 @@ namespace SimpleCore.Extras
         /// Runs an attribute-based site script in a fresh engine, so no script state carries over
         /// between segments.
         /// </summary>
-        private bool SiteEnvelope(Site site, int i, EnvelopeAttribute settings, EnvelopeDrawer g, CarPose initPose, CarShape cparam)
+        private bool SiteEnvelope(Site site, int i, EnvelopeAttribute settings, EnvelopeDrawer drawer, CarPose initPose, CarShape initShape)
         {
             var engine = new TopazEngine();
-            SetDrawingEngine(engine, g, initPose, cparam, settings, i);
+            SetDrawingEngine(engine, drawer, initPose, initShape, settings, i);
             engine.SetValue("site", genSiteBag(site, settings.siteFields));
 
             return RunPrompt(engine, settings);
@@ -1299,10 +1293,10 @@ namespace SimpleCore.Extras
         /// <summary>
         /// Track variant that also exposes the source site, the destination site and the track.
         /// </summary>
-        private bool TrackEnvelope(Track track, Site src, Site dst, int i, EnvelopeAttribute settings, EnvelopeDrawer g, CarPose initPose, CarShape cparam)
+        private bool TrackEnvelope(Track track, Site src, Site dst, int i, EnvelopeAttribute settings, EnvelopeDrawer drawer, CarPose initPose, CarShape initShape)
         {
             var engine = new TopazEngine();
-            SetDrawingEngine(engine, g, initPose, cparam, settings, i);
+            SetDrawingEngine(engine, drawer, initPose, initShape, settings, i);
             engine.SetValue("src", genSiteBag(src, settings.siteFields));
             engine.SetValue("dst", genSiteBag(dst, settings.siteFields));
             engine.SetValue("track", genTrackBag(track, settings.trackFields));
@@ -1354,7 +1348,7 @@ namespace SimpleCore.Extras
         /// Block decide whether to stop. When Use() is false nothing is drawn and false is
         /// returned.
         /// </summary>
-        private bool Vw(Enveloper env, EnvelopeDrawer drawer, int si)
+        private bool RunEnveloper(Enveloper env, EnvelopeDrawer drawer, int si)
         {
             env.plan = plan;
             env.curSeg = si;
@@ -1398,7 +1392,7 @@ namespace SimpleCore.Extras
 		/// produced.
 		/// </summary>
 		delegate bool SiteEnveloper(Site site, int i, EnvelopeDrawer d);
-        delegate bool TrackEnveloper(Track site, Site src, Site dst, int i, EnvelopeDrawer d);
+        delegate bool TrackEnveloper(Track track, Site src, Site dst, int i, EnvelopeDrawer d);
         /// <summary>
         /// Empty marker class; DrawEnvelopes adds one to the scene tags when none is present.
         /// </summary>

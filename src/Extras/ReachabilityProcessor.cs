@@ -60,7 +60,7 @@ namespace SimpleCore.Extras
 	internal class ReachabilityEngine
 	{
 		delegate bool SiteReachability(PropType.Site site, int i);
-		delegate bool TrackReachability(PropType.Track site, PropType.Site src, PropType.Site dst, int i);
+		delegate bool TrackReachability(PropType.Track track, PropType.Site src, PropType.Site dst, int i);
 
 		internal SegmentPlan plan;
 		internal CarProgram cp;
@@ -85,10 +85,10 @@ namespace SimpleCore.Extras
 		{
 			// A set drops duplicate names; clear runs before declare, so a name in both lists ends
 			// up present.
-			var index = MoreLinq.MoreEnumerable.ToHashSet(Scene.conf.status.reachabilityState);
-			foreach (var i in ri.clear) index.Remove(i);
-			foreach (var i in ri.declare) index.Add(i);
-			Scene.conf.status.reachabilityState = index.ToArray();
+			var states = MoreLinq.MoreEnumerable.ToHashSet(Scene.conf.status.reachabilityState);
+			foreach (var i in ri.clear) states.Remove(i);
+			foreach (var i in ri.declare) states.Add(i);
+			Scene.conf.status.reachabilityState = states.ToArray();
 		}
 
 		internal ReachabilityItem[] Process()
@@ -161,15 +161,15 @@ namespace SimpleCore.Extras
 
 			for (int i = 1; i < plan.segments.Count; i++)
 			{
-				var v = plan.segments[i];
+				var seg = plan.segments[i];
 				ret[i - 1] = new ReachabilityItem();
-				if (v is PropType.Site s)
+				if (seg is PropType.Site s)
 				{
 					foreach (var f in sites)
 						if (f.handler(s, i))
 							break;
 				}
-				else if (v is PropType.Track t)
+				else if (seg is PropType.Track t)
 				{
 					// In [SiteA, Track, SiteB] at i = 1, src is SiteA and dst is SiteB.
 					var src = (PropType.Site)plan.segments[i - 1];
@@ -179,7 +179,7 @@ namespace SimpleCore.Extras
 							break;
 				}
 				else
-					throw new Exception("unsupported segment type " + v.GetType().FullName);
+					throw new Exception("unsupported segment type " + seg.GetType().FullName);
 			}
 
 			return ret;
