@@ -57,11 +57,11 @@ namespace SimpleCore
                 printException(ex.InnerException);
             }
 
-            if (ex is AggregateException exx)
+            if (ex is AggregateException aggregate)
             {
-                foreach (var exxx in exx.InnerExceptions)
+                foreach (var inner in aggregate.InnerExceptions)
                 {
-                    printException(exxx);
+                    printException(inner);
                 }
             }
         }

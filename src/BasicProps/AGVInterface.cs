@@ -31,7 +31,7 @@ namespace SimpleCore.BasicProps {
         /// <summary>
         /// Pipe and column of the stored failure; tasks at that column or later skip.
         /// </summary>
-        private (int, int) except;
+        private (int, int) errorPosition;
         private readonly object errorLock = new object();
         /// <summary>
         /// Grows the list to at least n pipes, seeding each with a completed task so Last() always
@@ -87,8 +87,8 @@ namespace SimpleCore.BasicProps {
                 if (i > 0) {
                     prevTask = taskLs[i - 1].Last();
                 }
-                var myrow = i;
-                var mycol = taskLs[i].Count;
+                var pipe = i;
+                var column = taskLs[i].Count;
                 taskLs[i].Add(Task.Run(async () => {
                     await last.ConfigureAwait(false);
                     if (prevTask != null) {
@@ -97,17 +97,17 @@ namespace SimpleCore.BasicProps {
                     // Skips tasks at or past the failed column, in any pipe. The error and its
                     // position are read and written together under errorLock.
                     lock (errorLock) {
-                        if (_pipelineError != null && mycol >= except.Item2) {
+                        if (_pipelineError != null && column >= errorPosition.Item2) {
                             return;
                         }
                         // Only pipe 0 reacts to Flush; it turns the flush into a stored error at
                         // its position, so later columns skip.
-                        if (flushing && myrow == 0) {
+                        if (flushing && pipe == 0) {
                             if (_pipelineError != null) {
                                 return;
                             }
                             _pipelineError = new Exception("flushed");
-                            except = (myrow, mycol);
+                            errorPosition = (pipe, column);
                             return;
                         }
                     }
@@ -122,7 +122,7 @@ namespace SimpleCore.BasicProps {
                     } catch (Exception e) {
                         lock (errorLock) {
                             _pipelineError = e;
-                            except = (myrow, mycol);
+                            errorPosition = (pipe, column);
                         }
                     }
                 }));

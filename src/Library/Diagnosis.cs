@@ -59,12 +59,12 @@ namespace SimpleCore.Library
         /// </summary>
         private static Dictionary<string, int> diags = new Dictionary<string, int>();
         private static List<DiagnosisItem> diagsLs = new List<DiagnosisItem>();
-        private static CircularStack<DiagnosisItem> q = new CircularStack<DiagnosisItem>(1024);
+        private static CircularStack<DiagnosisItem> noticeStack = new CircularStack<DiagnosisItem>(1024);
         /// <summary>
         /// Pairs of a formatted line and a folder key, where the key is empty for the main log
         /// folder.
         /// </summary>
-        private static readonly ConcurrentQueue<(string, string)> cq = new ConcurrentQueue<(string, string)>();
+        private static readonly ConcurrentQueue<(string, string)> pendingLogs = new ConcurrentQueue<(string, string)>();
         private static readonly object logWriteLock = new object();
         // 控制台输出走独立队列 + 独立后台线程：绝不在推演/调度线程上做控制台写。
         private const int ConsoleQueueCap = 5000;
@@ -84,12 +84,12 @@ namespace SimpleCore.Library
             {
                 lock (diags)
                 {
-                    int c = diags.Count + q.Size();
+                    int c = diags.Count + noticeStack.Size();
                     if (c < 0)
                     {
                         Console.WriteLine($"??? Diagnosis.count={c}?");
                     }
-                    return diags.Count + q.Size();
+                    return c;
                 }
             }
         }
@@ -138,10 +138,10 @@ namespace SimpleCore.Library
             // With specialFolder set, the tag becomes a subfolder in which path and wildcard
             // characters turn into underscores and angle brackets into parentheses, so "a/b:c"
             // maps to "a_b_c/". Once more than 9999 entries are pending, one is discarded.
-            cq.Enqueue((str, specialFolder ? tag?.Replace('/', '_').Replace('\\', '_').Replace(':', '_').Replace('*', '_').Replace('|', '_').Replace('<', '(').Replace('>', ')') + "/" : ""));
-            if (cq.Count > 9999)
+            pendingLogs.Enqueue((str, specialFolder ? tag?.Replace('/', '_').Replace('\\', '_').Replace(':', '_').Replace('*', '_').Replace('|', '_').Replace('<', '(').Replace('>', ')') + "/" : ""));
+            if (pendingLogs.Count > 9999)
             {
-                cq.TryDequeue(out var q);
+                pendingLogs.TryDequeue(out _);
             }
         }
 
@@ -185,8 +185,7 @@ namespace SimpleCore.Library
             Dictionary<string, string> digest = new Dictionary<string, string>();
             while (true)
             {
-                var succ = cq.TryDequeue(out var p);
-                if (!succ)
+                if (!pendingLogs.TryDequeue(out var p))
                     break;
 
                 if (digest.ContainsKey(p.Item2))
@@ -243,7 +242,7 @@ namespace SimpleCore.Library
                 if (!written)
                 {
                     // 文件一直锁不住：把内容回灌队列，下一轮（1 s 后）再试；宁可内存里等一等也比丢行强。
-                    cq.Enqueue((kv.Value, kv.Key));
+                    pendingLogs.Enqueue((kv.Value, kv.Key));
                 }
             }
         }
@@ -276,7 +275,7 @@ namespace SimpleCore.Library
                     }
                     return;
                 }
-                q.Push(it);
+                noticeStack.Push(it);
             }
         }
 
@@ -305,7 +304,7 @@ namespace SimpleCore.Library
                     {
                         diagsLs.RemoveAt(i);
                     }
-                    q.Push(diag);
+                    noticeStack.Push(diag);
                 }
             }
         }
@@ -317,7 +316,7 @@ namespace SimpleCore.Library
         {
             lock (diags)
             {
-                return diagsLs.Concat(q.GetAll()).ToArray();
+                return diagsLs.Concat(noticeStack.GetAll()).ToArray();
             }
         }
 
@@ -332,7 +331,7 @@ namespace SimpleCore.Library
                 if (id > DiagnosisCount)
                     return null;
                 if (id >= diags.Count)
-                    return q.Peek(id - diags.Count + 1);
+                    return noticeStack.Peek(id - diags.Count + 1);
                 if (id < diags.Count)
                     return diagsLs[id];
             }

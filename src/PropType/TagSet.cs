@@ -20,7 +20,7 @@ namespace SimpleCore.PropType
         /// Backing map, where a null value marks a bare tag; ToString leaves the colon off such
         /// tags, so {a:null, b:"1"} renders as "a,b:1".
         /// </summary>
-        Dictionary<string, string> ts = new Dictionary<string, string>();
+        Dictionary<string, string> entries = new Dictionary<string, string>();
         /// <summary>
         /// None turns log off entirely; Toast and LogAndToast also send the message to
         /// Diagnosis.Toast or Diagnosis.Post.
@@ -68,11 +68,11 @@ namespace SimpleCore.PropType
         {
             lock (this)
             {
-                if (ts.ContainsKey(tag))
+                if (entries.ContainsKey(tag))
                 {
                     return false;
                 }
-                ts[tag] = null;
+                entries[tag] = null;
                 log($"tag newly add {tag}:null, caller:{callerName} at {callerFilePath}:{callerLineNum}");
                 return true;
             }
@@ -81,11 +81,11 @@ namespace SimpleCore.PropType
         {
             lock (this)
             {
-                if (ts.ContainsKey(tag))
+                if (entries.ContainsKey(tag))
                 {
                     return false;
                 }
-                ts[tag] = value;
+                entries[tag] = value;
                 log($"tag newly add {tag}:{value ?? ""}, caller:{callerName} at {callerFilePath}:{callerLineNum}");
                 return true;
             }
@@ -98,7 +98,7 @@ namespace SimpleCore.PropType
         {
             lock (this)
             {
-                ts[tag] = null;
+                entries[tag] = null;
             }
             log($"tag add {tag}:null, caller:{callerName} at {callerFilePath}:{callerLineNum}");
         }
@@ -106,7 +106,7 @@ namespace SimpleCore.PropType
         {
             lock (this)
             {
-                ts[tag] = value;
+                entries[tag] = value;
             }
             log($"tag add {tag}:{value ?? ""}, caller:{callerName} at {callerFilePath}:{callerLineNum}");
         }
@@ -114,7 +114,7 @@ namespace SimpleCore.PropType
         {
             lock (this)
             {
-                ts.Remove(tag);
+                entries.Remove(tag);
             }
             log($"tag remove {tag}, caller:{callerName} at {callerFilePath}:{callerLineNum}");
         }
@@ -125,7 +125,7 @@ namespace SimpleCore.PropType
         {
             lock (this)
             {
-                ts.Clear();
+                entries.Clear();
             }
         }
         /// <summary>
@@ -135,28 +135,28 @@ namespace SimpleCore.PropType
         {
             lock (this)
             {
-                return ts.ContainsKey(tag) && ts[tag] == val;
+                return entries.ContainsKey(tag) && entries[tag] == val;
             }
         }
         public bool ContainsKey(string tag)
         {
             lock (this)
             {
-                return ts.ContainsKey(tag);
+                return entries.ContainsKey(tag);
             }
         }
         public bool Contains(string tag)
         {
             lock (this)
             {
-                return ts.ContainsKey(tag);
+                return entries.ContainsKey(tag);
             }
         }
         public override string ToString()
         {
             lock (this)
             {
-                return string.Join(",", ts.Select(p => p.Value == null ? p.Key : p.Key + ":" + p.Value));
+                return string.Join(",", entries.Select(p => p.Value == null ? p.Key : p.Key + ":" + p.Value));
             }
         }
         /// <summary>
@@ -167,7 +167,7 @@ namespace SimpleCore.PropType
         {
             lock (this)
             {
-                return ts.ToArray();
+                return entries.ToArray();
             }
         }
 
@@ -175,7 +175,7 @@ namespace SimpleCore.PropType
         {
             lock (this)
             {
-                return ts.TryGetValue(key, out value);
+                return entries.TryGetValue(key, out value);
             }
         }
         public int Count
@@ -184,7 +184,7 @@ namespace SimpleCore.PropType
             {
                 lock (this)
                 {
-                    return ts.Count;
+                    return entries.Count;
                 }
             }
         }
@@ -198,7 +198,7 @@ namespace SimpleCore.PropType
             {
                 lock (this)
                 {
-                    ts.TryGetValue(key, out var val);
+                    entries.TryGetValue(key, out var val);
                     return val;
                 }
             }
@@ -206,7 +206,7 @@ namespace SimpleCore.PropType
             {
                 lock (this)
                 {
-                    ts[key] = value;
+                    entries[key] = value;
                 }
             }
         }
