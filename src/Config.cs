@@ -31,14 +31,10 @@ namespace SimpleCore
         public int
         Search_RouteOnDestClearance = 0,
         Car_UpdateInterval = 100, Search_MaxVisitPerSite = 1, Search_MaxDupVisit = 1, Search_MaxKeepResult = 16;
-        /// <summary>
-        /// Search_NodeLimit evaluates to 10*100000 = 1000000; the inline comment sits between the
-        /// two factors.
-        /// </summary>
         [FieldMember]
         public float
         Search_DistanceSlot = 10f/*meters*/,
-        Search_NodeLimit = 10*/*meters*/100000;
+        Search_NodeLimit = 10*100000;
         //The prefix `Forecast` is pointless, since it acts as a supplement for brute search.
         [FieldMember]
         public bool

@@ -564,11 +564,11 @@ public class SegmentPlan : Prop
                 // by all plans.
                 foreach (var it in Heuristics)
                 {
-                    var obj = it.GetConstructors()[0].Invoke(Array.Empty<object>());
+                    var obj = (HeuristicsContainer)it.GetConstructors()[0].Invoke(Array.Empty<object>());
 
-                    ((HeuristicsContainer)obj).plan = this;
+                    obj.plan = this;
 
-                    ((HeuristicsContainer)obj).initHeuristics();
+                    obj.initHeuristics();
 
                     foreach (var p in it.GetMethods().Where(static p => p.GetCustomAttribute(typeof(HeuristicDef)) != null))
                     {

@@ -848,7 +848,7 @@ namespace SimpleCore.Extras
             {
                 // Requires a public parameterless constructor; one instance per DrawEnvelopes call
                 // is shared across all site segments.
-                var ins = Activator.CreateInstance(cla);
+                var ins = (Enveloper)Activator.CreateInstance(cla);
                 // The definition class must expose public fields named site and usingCar; both are
                 // set before each call to RunEnveloper.
                 var fSite = ins.GetType().GetField("site");
@@ -857,16 +857,16 @@ namespace SimpleCore.Extras
                 {
                     fUCar.SetValue(ins, car);
                     fSite.SetValue(ins, site);
-                    return RunEnveloper(ins as Enveloper, drawer, i);
+                    return RunEnveloper(ins, drawer, i);
                 })
-                    , (ins as Enveloper).priority
+                    , ins.priority
                  ));
             }
 
 
             foreach (var cla in car.GetType().GetNestedTypesIncludingBase().Where(p => p.InheritsFromSomeGeneric(typeof(TrackEnvelopeDefinition<>))))
             {
-                var ins = Activator.CreateInstance(cla);
+                var ins = (Enveloper)Activator.CreateInstance(cla);
 
                 // Same pattern for tracks, using the src, dst, track and usingCar fields.
                 var fSrc = ins.GetType().GetField("src");
@@ -879,9 +879,9 @@ namespace SimpleCore.Extras
                     fSrc.SetValue(ins, src);
                     fDst.SetValue(ins, dst);
                     fTrack.SetValue(ins, track);
-                    return RunEnveloper(ins as Enveloper, drawer, i);
+                    return RunEnveloper(ins, drawer, i);
                 })
-                    , (ins as Enveloper).priority
+                    , ins.priority
                  ));
             }
         }

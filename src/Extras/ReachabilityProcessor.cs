@@ -121,10 +121,10 @@ namespace SimpleCore.Extras
 			{
 				// One instance per handler type serves every segment; Handler overwrites its
 				// public fields before each run.
-				var ins = Activator.CreateInstance(p);
+				var ins = (ReachabilityProcessor)Activator.CreateInstance(p);
 				var fsite = ins.GetType().GetField("site");
 				var fucar = ins.GetType().GetField("usingCar");
-				siteReachabilities.Add((Handler, ((ReachabilityProcessor)ins).priority));
+				siteReachabilities.Add((Handler, ins.priority));
 
 				bool Handler(PropType.Site site, int i)
 				{
@@ -132,18 +132,18 @@ namespace SimpleCore.Extras
 					fsite.SetValue(ins, site);
 					// Segment i writes into ret[i-1], which the loop creates before calling any
 					// handler.
-					return RunReachability((ReachabilityProcessor)ins, i, ret[i-1]);
+					return RunReachability(ins, i, ret[i-1]);
 				}
 			}
 
 			foreach (var p in car.GetType().GetNestedTypesIncludingBase().Where(p => p.InheritsFromSomeGeneric(typeof(TrackReachability<>))))
 			{
-				var ins = Activator.CreateInstance(p);
+				var ins = (ReachabilityProcessor)Activator.CreateInstance(p);
 				var fsrc = ins.GetType().GetField("src");
 				var fdst = ins.GetType().GetField("dst");
 				var ftrack = ins.GetType().GetField("track");
 				var fucar = ins.GetType().GetField("usingCar");
-				trackReachabilities.Add((Handler, ((ReachabilityProcessor)ins).priority));
+				trackReachabilities.Add((Handler, ins.priority));
 
 				bool Handler(PropType.Track track, PropType.Site src, PropType.Site dst, int i)
 				{
@@ -151,7 +151,7 @@ namespace SimpleCore.Extras
 					fsrc.SetValue(ins, src);
 					fdst.SetValue(ins, dst);
 					ftrack.SetValue(ins, track);
-					return RunReachability((ReachabilityProcessor)ins, i, ret[i - 1]);
+					return RunReachability(ins, i, ret[i - 1]);
 				}
 			}
 
