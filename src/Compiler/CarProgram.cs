@@ -435,8 +435,8 @@ namespace SimpleCore.Compiler
                         if( c == car || c.status.holdingLocks.Length == 0 ) {
                             continue;
                         }
-                        var pt = car.id < c.id ? Tuple.Create( car.id, c.id ) : Tuple.Create( c.id, car.id );
-                        if( TrafficControl.accessOrders.TryGetValue( pt, out var a ) ) {
+                        var key = car.id < c.id ? Tuple.Create( car.id, c.id ) : Tuple.Create( c.id, car.id );
+                        if( TrafficControl.accessOrders.TryGetValue( key, out var a ) ) {
                             if( a.forbidden ) {
                                 throw new Exception( $"Internal state locked, try again later." );
                             }
@@ -498,18 +498,18 @@ namespace SimpleCore.Compiler
                         if( c == car || c.status.holdingLocks.Length == 0 ) {
                             continue;
                         }
-                        var u = car.id < c.id;
-                        var pt = u ? Tuple.Create( car.id, c.id ) : Tuple.Create( c.id, car.id );
-                        if( TrafficControl.accessOrders.TryGetValue( pt, out var ao ) ) {
+                        var mine = car.id < c.id;
+                        var key = mine ? Tuple.Create( car.id, c.id ) : Tuple.Create( c.id, car.id );
+                        if( TrafficControl.accessOrders.TryGetValue( key, out var ao ) ) {
                             var nmat = aomap[ c.id ].mat;
                             // The matrix is 1024 by 1024, with the row taken from the lower-id
-                            // car. Example: this car id 3 and other id 7 (u true), my = 5 and other
+                            // car. Example: this car id 3 and other id 7 (mine true), my = 5 and other
                             // = 9 give 5 * 1024 + 9 = 5129.
-                            int matIndex( int my, int other ) => !u ? other * TrafficControl.AoSZ + my : my * TrafficControl.AoSZ + other;
+                            int matIndex( int my, int other ) => !mine ? other * TrafficControl.AoSZ + my : my * TrafficControl.AoSZ + other;
                             // si belongs to the lower-id car. Indices walk backwards through the
                             // held locks and wrap through & 1023, so 0 steps to 1023.
-                            for( int i = 0, ix = u ? ao.si : ao.sj ; i < car.status.holdingLocks.Length; i++ ) {
-                                for( int j = 0, jx = u ? ao.sj : ao.si ; j < c.status.holdingLocks.Length; j++ ) {
+                            for( int i = 0, ix = mine ? ao.si : ao.sj ; i < car.status.holdingLocks.Length; i++ ) {
+                                for( int j = 0, jx = mine ? ao.sj : ao.si ; j < c.status.holdingLocks.Length; j++ ) {
                                     if( ( nmat[ matIndex( ix, jx ) ] & 4 ) == 0 ) {
                                         throw new Exception( $"Internal state inconsistent after forecast, try again later." );
                                     }
@@ -762,7 +762,7 @@ namespace SimpleCore.Compiler
             var car = plans[ 0 ].usingCar;
             lock( car.status.programs ) {
                 // The previous task and program are captured before the car's task is replaced.
-                var ct = car.status.programs.task;
+                var previousTask = car.status.programs.task;
                 var prev = car.status.programs.now;
                 status.issueTime = DateTime.Now;
                 Task fire;
@@ -778,8 +778,8 @@ namespace SimpleCore.Compiler
                     // there is no previous program or it is Obsolete, RunningIgnored or
                     // AwaitingIgnored.
                     while( true ) {
-                        await Task.WhenAny( ct, Task.Delay( 30000 ) );
-                        if( ct.IsCompleted || prev == null ) {
+                        await Task.WhenAny( previousTask, Task.Delay( 30000 ) );
+                        if( previousTask.IsCompleted || prev == null ) {
                             break;
                         }
                         if( prev.status.state is StatusEnum.Obsolete or StatusEnum.RunningIgnored or StatusEnum.AwaitingIgnored ) {
@@ -795,8 +795,8 @@ namespace SimpleCore.Compiler
                     if( status.hijacking ) {
                         SetIgnored( car );
                         car.AppendDebug( $"hijacked with {name}.", "S" );
-                    } else if( ct.Exception != null ) {
-                        throw ct.Exception.InnerExceptions[ 0 ];
+                    } else if( previousTask.Exception != null ) {
+                        throw previousTask.Exception.InnerExceptions[ 0 ];
                     }
                     car.AppendDebug( $"begin to launch program {name}, sites={plans[ 0 ].segments[ 0 ].id}->[{string.Join( ",", segs )}]", "S" );
                     car.status.programs.now = this;
@@ -836,12 +836,12 @@ namespace SimpleCore.Compiler
                         // and each send is awaited before the next.
                         for( int j = 0; j < scripts.Count; j++ ) {
                             if( j >= 1 ) {
-                                var np = new TaskCompletionSource<int>();
+                                var startToken = new TaskCompletionSource<int>();
                                 car.AppendDebug( $"await for start token for {j}/{scripts.Count}.", "S" );
                                 splitActions[ j - 1 ]( () => {
-                                    np.SetResult( 1 );
+                                    startToken.SetResult( 1 );
                                 } );
-                                await np.Task;
+                                await startToken.Task;
                             }
                             car.AppendDebug( $"will invoke actualSendScript {name} part {j}/{scripts.Count}...", "S" );
                             await car.actualSendScript( scripts[ j ] );

@@ -2062,7 +2062,7 @@ namespace SimpleCore.Traffic
                         reachStep++;
                     }
 
-                    var Q = new List<Tuple<int, int>>();
+                    var frontier = new List<Tuple<int, int>>();
                     // Goal cells. sim is the row of this car's real tail and sjm the column of the
                     // other car's end before its escape; myEnd and otherEnd are the ends of the
                     // full routes.
@@ -2078,7 +2078,7 @@ namespace SimpleCore.Traffic
                         if (r.ao.mat[Index(x, y)] == 0)
                             return false;
                         r.ao.mat[Index(x, y)] |= 16;
-                        Q.Add(Tuple.Create(x, y));
+                        frontier.Add(Tuple.Create(x, y));
                         return true;
                     }
 
@@ -2113,7 +2113,7 @@ namespace SimpleCore.Traffic
 
                     // No usable goal cell means the two routes cannot both finish, so the forecast
                     // fails and names the other car.
-                    if (Q.Count == 0)
+                    if (frontier.Count == 0)
                     {
                         Console.WriteLine(string.Format("* Forecast script {0} failed, {1}({2}) conflict with {3}({4}), pending locks rolled back.", name, car.name, car.id, r.ccar.name, r.ccar.id));
                         car.AppendDebug(string.Format("Forecasting {0} found route for {1} conflict with {2}. ", name, car.id, r.ccar.id)
@@ -2133,10 +2133,10 @@ namespace SimpleCore.Traffic
                         // this car may step into the cell, and its left neighbour when the other
                         // car may. The search stops at the start row and at the oldest-lock
                         // column.
-                        while (Q.Any())
+                        while (frontier.Any())
                         {
-                            var nextQ = new List<Tuple<int, int>>();
-                            foreach (var cell in Q)
+                            var nextFrontier = new List<Tuple<int, int>>();
+                            foreach (var cell in frontier)
                             {
                                 int prevMy = cell.Item1 - 1 & AoMsk;
                                 int prevOther = cell.Item2 - 1 & AoMsk;
@@ -2145,16 +2145,16 @@ namespace SimpleCore.Traffic
                                 if ((cur & (mine ? 1 : 2)) != 0 && cell.Item1 != r.si && CanPropagate(neighbor))
                                 {
                                     r.ao.mat[Index(prevMy, cell.Item2)] |= 16;
-                                    nextQ.Add(Tuple.Create(prevMy, cell.Item2));
+                                    nextFrontier.Add(Tuple.Create(prevMy, cell.Item2));
                                 }
                                 neighbor = r.ao.mat[Index(cell.Item1, prevOther)];
                                 if ((cur & (mine ? 2 : 1)) != 0 && cell.Item2 != r.vsj && CanPropagate(neighbor))
                                 {
                                     r.ao.mat[Index(cell.Item1, prevOther)] |= 16;
-                                    nextQ.Add(Tuple.Create(cell.Item1, prevOther));
+                                    nextFrontier.Add(Tuple.Create(cell.Item1, prevOther));
                                 }
                             }
-                            Q = nextQ;
+                            frontier = nextFrontier;
                         }
 
                         // Every combination of the two cars' currently held positions must be
@@ -2609,7 +2609,7 @@ namespace SimpleCore.Traffic
 
             foreach (var pair in siteCache)
             {
-                var tRm = new List<int>();
+                var missing = new List<int>();
                 foreach (int target in pair.Value.si.mustFree)
                 {
                     if (siteCache.ContainsKey(target))
@@ -2619,13 +2619,13 @@ namespace SimpleCore.Traffic
                     else
                     {
                         Diagnosis.Post(string.Format("{0} mustFree site {1} doesn't exist", pair.Key, target), "Cache", false);
-                        tRm.Add(target);
+                        missing.Add(target);
                     }
                 }
-                if (tRm.Count != 0)
+                if (missing.Count != 0)
                 {
                     var kept = pair.Value.si.mustFree.ToList();
-                    kept.RemoveAll(p => tRm.Contains(p));
+                    kept.RemoveAll(p => missing.Contains(p));
                     pair.Value.si.mustFree = kept.ToArray();
                     Scene.currentScene.Sites[pair.Key].fields["mustFree"] = "[" + string.Join(",", kept) + "]";
                 }
