@@ -33,10 +33,10 @@ namespace SimpleCore.PropType
         public int aquiringLock = -2;//[state`-2:overlap,-1:failed,pass:0]
         public int latestLock = -1;
         public int previousUnlocks = -1;
-        public (int each, int third) trafficStopped = (0, 0);
+        public (int syncs, int sameSync) trafficStopped = (0, 0);
         public (int traffic, int global) stoppedGSync = (- 1, - 1);
         public (int traffic, int global) latestTrafficGSync = (-1, -1);
-        public (int t1, int t2)[] blockedBy = Array.Empty<(int, int)>();
+        public (int car, int kind)[] blockedBy = Array.Empty<(int, int)>();
         public int obsoleted_cnt = 0;
         public int st_site = 0;//[state`0:standing by,1:standing by via error,2:working]
         public string TCStat = "/";
