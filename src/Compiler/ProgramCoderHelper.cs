@@ -53,8 +53,8 @@ public class ProgramCoderHelper
         }));
         // prev is null for the first segment and next is null for the last. Any neighbour that is
         // not a Site is cast to Track.
-        engine.SetValue("prev", i == 0 ? null : plan.segments[i - 1] is Site ? TemplateCoderSet.genSiteBag(plan,(Site)plan.segments[i-1],siteFields,fp) : TemplateCoderSet.genTrackBag((Track)plan.segments[i-1], trackFields, fp));
-        engine.SetValue("next", i == plan.segments.Count - 1 ? null : plan.segments[i+1] is Site ? TemplateCoderSet.genSiteBag(plan,(Site)plan.segments[i+1],siteFields,fp) : TemplateCoderSet.genTrackBag((Track)plan.segments[i+1], trackFields, fp));
+        engine.SetValue("prev", i == 0 ? null : plan.segments[i - 1] is Site prevSite ? TemplateCoderSet.genSiteBag(plan,prevSite,siteFields,fp) : TemplateCoderSet.genTrackBag((Track)plan.segments[i-1], trackFields, fp));
+        engine.SetValue("next", i == plan.segments.Count - 1 ? null : plan.segments[i+1] is Site nextSite ? TemplateCoderSet.genSiteBag(plan,nextSite,siteFields,fp) : TemplateCoderSet.genTrackBag((Track)plan.segments[i+1], trackFields, fp));
 
         return engine;
     }

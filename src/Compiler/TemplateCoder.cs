@@ -223,10 +223,10 @@ namespace SimpleCore.Compiler {
                 // prev is null at the first segment and next is null at the last; otherwise each
                 // holds the neighbour's site or track bag.
                 engine.SetValue("prev", i == 0 ? null : 
-                    plan.segments[i - 1] is Site ? genSiteBag(plan, (Site)plan.segments[i - 1], settings.siteFields, fp) : 
+                    plan.segments[i - 1] is Site prevSite ? genSiteBag(plan, prevSite, settings.siteFields, fp) : 
                     genTrackBag((Track)plan.segments[i - 1], settings.trackFields, fp));
                 engine.SetValue("next", i == plan.segments.Count - 1 ? null :
-                    plan.segments[i + 1] is Site ? genSiteBag(plan, (Site)plan.segments[i + 1], settings.siteFields, fp) :
+                    plan.segments[i + 1] is Site nextSite ? genSiteBag(plan, nextSite, settings.siteFields, fp) :
                     genTrackBag((Track)plan.segments[i + 1], settings.trackFields, fp));
             } catch (Exception ex) {
                 // Any failure while building bags is rethrown with the segment index in the
@@ -294,10 +294,10 @@ namespace SimpleCore.Compiler {
                     _ => throw new System.Exception("segment id is " + plan.segments[id].GetType().Name + "?"),
                 }));
                 engine.SetValue("prev", i == 0 ? null :
-                    plan.segments[i - 1] is Site ? genSiteBag(plan, (Site)plan.segments[i - 1], settings.siteFields, fp) :
+                    plan.segments[i - 1] is Site prevSite ? genSiteBag(plan, prevSite, settings.siteFields, fp) :
                     genTrackBag((Track)plan.segments[i - 1], settings.trackFields, fp));
                 engine.SetValue("next", i == plan.segments.Count - 1 ? null :
-                    plan.segments[i + 1] is Site ? genSiteBag(plan, (Site)plan.segments[i + 1], settings.siteFields, fp) :
+                    plan.segments[i + 1] is Site nextSite ? genSiteBag(plan, nextSite, settings.siteFields, fp) :
                     genTrackBag((Track)plan.segments[i + 1], settings.trackFields, fp));
             } catch (Exception ex) {
                 throw new System.Exception($"gen track-coder bag error for {i}-th prop, ex={ExceptionFormatter.FormatEx(ex)}");
