@@ -36,8 +36,8 @@ namespace SimpleCore.Compiler
                 // registered.
                 foreach (ProgramTrackCoderSettings p in plan.usingCar.GetType().GetCustomAttributes(typeof(ProgramTrackCoderSettings), true).OfType<ProgramTrackCoderSettings>())
                 {
-                    var ic = (ITrackCoder)Activator.CreateInstance(p.program);
-                    plan.AddTrackCoder((t, s, d, i) => Code(t, s, d, i, ic), p.priority);
+                    var coder = (ITrackCoder)Activator.CreateInstance(p.program);
+                    plan.AddTrackCoder((t, s, d, i) => Code(t, s, d, i, coder), p.priority);
                 }
             }
             catch (Exception ex)
@@ -48,8 +48,8 @@ namespace SimpleCore.Compiler
             {
                 foreach (ProgramSiteCoderSettings p in plan.usingCar.GetType().GetCustomAttributes(typeof(ProgramSiteCoderSettings), true).OfType<ProgramSiteCoderSettings>())
                 {
-                    var ic = (ISiteCoder)Activator.CreateInstance(p.program);
-                    plan.AddSiteCoder((s, i) => Code(s, i, ic), p.priority);
+                    var coder = (ISiteCoder)Activator.CreateInstance(p.program);
+                    plan.AddSiteCoder((s, i) => Code(s, i, coder), p.priority);
                 }
             }
             catch (Exception ex)

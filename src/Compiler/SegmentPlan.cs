@@ -633,21 +633,21 @@ public class SegmentPlan : Prop
                 }
             }
 
-            Dictionary<string, int> h_hit;
+            Dictionary<string, int> hitCounts;
 
             // Counts a rejection under the heuristic's method name, so same-named methods in
             // different containers share one counter.
             void addHit(string hname)
 
             {
-                if (h_hit.ContainsKey(hname))
+                if (hitCounts.ContainsKey(hname))
 
                 {
-                    h_hit[hname]++;
+                    hitCounts[hname]++;
                 }
                 else
                 {
-                    h_hit[hname] = 1;
+                    hitCounts[hname] = 1;
                 }
             }
 
@@ -712,7 +712,7 @@ public class SegmentPlan : Prop
 
             var maxp = double.MaxValue;
 
-            h_hit = new();
+            hitCounts = new();
 
             // Stops once Search_MaxKeepResult results are kept or no nodes remain. The node limit
             // below can also end the search early.
@@ -916,7 +916,7 @@ public class SegmentPlan : Prop
 
             {
                 Console.WriteLine(
-                    $"* Route not found, using car {usingCar.name}({usingCar.id}) (@{usingCar.GetLastSite()}) from {Src.id} to {Dest.id}. hit count:\r\n{string.Join("\r\n", h_hit.Select(p => $"    {p.Key}:{p.Value}"))}");
+                    $"* Route not found, using car {usingCar.name}({usingCar.id}) (@{usingCar.GetLastSite()}) from {Src.id} to {Dest.id}. hit count:\r\n{string.Join("\r\n", hitCounts.Select(p => $"    {p.Key}:{p.Value}"))}");
 
                 Console.WriteLine($"PreSelectors:[{string.Join(", ", PreSelectors.Select(static h => h.name))}]");
 
@@ -928,7 +928,7 @@ public class SegmentPlan : Prop
 
                 throw new RouteNotFoundException()
                 {
-                    HeuristicsHitCount = h_hit
+                    HeuristicsHitCount = hitCounts
                 };
             }
 

@@ -175,8 +175,8 @@ namespace SimpleCore.Extras
                             // Key = i * 2^32 + j. Because j covers a range exactly 2^32 wide,
                             // distinct (i, j) pairs give distinct keys even when j is negative.
                             // Cells already confirmed by an earlier rectangle are skipped.
-                            long pi = ((long)i << 32) + j;
-                            if (set.Contains(pi))
+                            long key = ((long)i << 32) + j;
+                            if (set.Contains(key))
                                 continue;
 
                             // Cell square corners in world units, listed in order around the
@@ -195,7 +195,7 @@ namespace SimpleCore.Extras
 
                             if (PolygonOverlap(rect.Corners, pt))
                             {
-                                set.Add(pi);
+                                set.Add(key);
                             }
                         }
                 }

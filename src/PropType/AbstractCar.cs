@@ -229,7 +229,7 @@ namespace SimpleCore.PropType
         /// Sites marked unavailable by the most recent NoSchedule because of envelope blocking;
         /// TrafficReset with makeAvailable makes them available again, except the reset site.
         /// </summary>
-        private HashSet<Site> nsEnvelopeCSite = new HashSet<Site>();
+        private HashSet<Site> envelopeBlockedSites = new HashSet<Site>();
         /// <summary>
         /// Releases ownership of held sites, optionally marks sites unavailable, then empties all
         /// traffic state and the car's programs. It returns the ids of sites it marked unavailable.
@@ -245,7 +245,7 @@ namespace SimpleCore.PropType
             string str = "no schedule. ";
             List<int> markedUnavailable = new();
             // Replaced on every call, so only this call's envelope-blocked sites are remembered.
-            nsEnvelopeCSite = new HashSet<Site>();
+            envelopeBlockedSites = new HashSet<Site>();
             lock (syncTrafficSequence)
             {
                 addGSync(this);
@@ -281,13 +281,13 @@ namespace SimpleCore.PropType
                                 Site s = SimpleLib.GetSite(ccar.status.pendingLocks.FirstOrDefault());
                                 if (s != null)
                                 {
-                                    nsEnvelopeCSite.Add(s);
+                                    envelopeBlockedSites.Add(s);
                                 }
                             }
                         }
                         // The set holds each waited-on site once, even when several cars wait on
                         // it.
-                        foreach (var s in nsEnvelopeCSite)
+                        foreach (var s in envelopeBlockedSites)
                         {
                             if (s != null)
                             {
@@ -607,7 +607,7 @@ namespace SimpleCore.PropType
                     }
                 }
                 resetSite.MakeCarAvailable(this);
-                foreach (var ss in nsEnvelopeCSite.Where(p => p != resetSite))
+                foreach (var ss in envelopeBlockedSites.Where(p => p != resetSite))
                 {
                     ss.MakeAllCarsAvailable();
                 }
