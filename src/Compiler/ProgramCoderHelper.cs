@@ -40,15 +40,13 @@ public class ProgramCoderHelper
         engine.SetValue("getSegment", new System.Func<int,Dictionary<string,object>>(id =>
         {
 
-            Dictionary<string, object> segVal;
             // An out-of-range id yields null. A segment that is neither Site nor Track throws,
             // naming its type.
             if (id >= 0 && id < plan.segments.Count)
-                segVal = plan.segments[id] is Site s ? TemplateCoderSet.genSiteBag(plan, s, siteFields, fp)
+                return plan.segments[id] is Site s ? TemplateCoderSet.genSiteBag(plan, s, siteFields, fp)
             : plan.segments[id] is Track t ? TemplateCoderSet.genTrackBag(t, trackFields, fp)
             : throw new System.Exception("segment id is " + plan.segments[id].GetType().Name + "?");
-            else segVal = null;
-            return segVal;
+            return null;
 
         }));
         // prev is null for the first segment and next is null for the last. Any neighbour that is

@@ -128,11 +128,11 @@ public class SegmentPlan : Prop
 
         for (var i = 0; i < segments.Count; i++)
         {
-            var code = segments[i];
+            var segment = segments[i];
 
             codeArr[i] = "";
 
-            if (code is Track trackCode)
+            if (segment is Track track)
             {
                 // A track sits between two sites, so its neighbours at i-1 and i+1 are the sites
                 // it joins. These casts fail if the Site/Track alternation is broken.
@@ -144,7 +144,7 @@ public class SegmentPlan : Prop
                 {
                     // A coder returns true once it has handled the segment, which stops
                     // lower-priority coders from running.
-                    if (tcs[k](trackCode, from, to, i))
+                    if (tcs[k](track, from, to, i))
                     {
                         break;
                     }
@@ -152,14 +152,14 @@ public class SegmentPlan : Prop
             }
 
             // Tracks fall through to here and are skipped, so only sites reach the site coders.
-            if (code is not Site siteCode)
+            if (segment is not Site site)
             {
                 continue;
             }
 
             for (var k = 0; k < scs.Length; k++)
             {
-                if (scs[k](siteCode, i))
+                if (scs[k](site, i))
                 {
                     break;
                 }

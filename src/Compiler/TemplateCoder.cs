@@ -248,10 +248,9 @@ namespace SimpleCore.Compiler {
                 // values set above.
                 string s = "`" + settings.templateString + "`";
                 try {
-                    var str_res = (string)engine.ExecuteExpression(s);
                     // Appends, so several coders firing on one segment concatenate their text in
                     // the order they are called.
-                    plan.codeArr[i] += str_res;
+                    plan.codeArr[i] += (string)engine.ExecuteExpression(s);
                 } catch (Exception ex) {
                     Console.WriteLine("template string: \r\n " + s + " \r\n ... evaluate error, ex=" + ExceptionFormatter.FormatEx(ex));
                     throw ex;
@@ -313,8 +312,7 @@ namespace SimpleCore.Compiler {
             if ((bool)res) {
                 string s = "`"+settings.templateString+"`";
                 try {
-                    var str_res = (string)engine.ExecuteExpression(s);
-                    plan.codeArr[i] += str_res;
+                    plan.codeArr[i] += (string)engine.ExecuteExpression(s);
                 } catch (Exception ex) {
                     Console.WriteLine("template string: \r\n " + s + " \r\n ... evaluate error, ex=" + ExceptionFormatter.FormatEx(ex));
                     throw ex;

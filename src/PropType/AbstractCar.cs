@@ -126,12 +126,12 @@ namespace SimpleCore.PropType
             Console.WriteLine($"{name}({id}) script started");
             try
             {
-                var e = new TopazEngine();
-                e.SetValue("agv", agv);
-                agv.engine = e;
+                var engine = new TopazEngine();
+                engine.SetValue("agv", agv);
+                agv.engine = engine;
                 agv.script = script;
 
-                e.ExecuteScript(script);
+                engine.ExecuteScript(script);
             }
             catch (Exception e)
             {
