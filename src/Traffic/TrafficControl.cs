@@ -1884,12 +1884,12 @@ namespace SimpleCore.Traffic
                 .ToArray();
             if (Scene.conf.useReachability && pending.Length * 2 != my_reach.Length)
                 throw new Exception(string.Format("Program {0} has wrong reachability length={1}, pendingL={2}", name, my_reach.Length, pending.Length));
-            int hl = car.status.holdingLocks.Last();
-            cp.auxConflicts.GetVTrack(hl, pending[0]);
+            int lastHeld = car.status.holdingLocks.Last();
+            cp.auxConflicts.GetVTrack(lastHeld, pending[0]);
             if (st < 0)
                 throw new Exception(string.Format("forecast starting from {0}?", st));
 
-            var rs = new List<ForecastRecord>();
+            var records = new List<ForecastRecord>();
             foreach (var other in Scene.currentScene.Cars.Values)
             {
                 if (other == car || other.status.holdingLocks.Length == 0)
@@ -1909,7 +1909,7 @@ namespace SimpleCore.Traffic
                 // vsj is the column of the other car's oldest held lock, and cl is its route
                 // length counted from its newest held lock, which sits at sj.
                 int vsj = sj - other.status.holdingLocks.Length + 1 & AoMsk;
-                rs.Add(new ForecastRecord
+                records.Add(new ForecastRecord
                 {
                     ao = order,
                     ccar = other,
@@ -1937,7 +1937,7 @@ namespace SimpleCore.Traffic
                 // otherwise the plan is refused.
                 if (Scene.conf.useReachability)
                 {
-                    var astates = MoreEnumerable.ToHashSet(rs.SelectMany(p => p.creach).SelectMany(p => p.declare.Concat(p.clear)));
+                    var astates = MoreEnumerable.ToHashSet(records.SelectMany(p => p.creach).SelectMany(p => p.declare.Concat(p.clear)));
                     bool Unattended(string p) => !astates.Contains(p) && !Scene.conf.status.oracleStates.Contains(p);
                     var initialState = MoreEnumerable.ToHashSet(o_istate.Where(Unattended));
                     if (initialState.Any())
@@ -1960,11 +1960,11 @@ namespace SimpleCore.Traffic
                     }
                 }
 
-                var acts1 = new ConcurrentQueue<Action>();
-                var acts2 = new ConcurrentQueue<Action>();
+                var propagateActions = new ConcurrentQueue<Action>();
+                var applyActions = new ConcurrentQueue<Action>();
                 var badpair = new ConcurrentQueue<(ForecastRecord, int, int)>();
 
-                Parallel.ForEach(rs, r =>
+                Parallel.ForEach(records, r =>
                 {
                     bool mine = car.id < r.ccar.id;
                     int Index(int x, int y) => MatIndex(x, y, mine);
@@ -2013,7 +2013,7 @@ namespace SimpleCore.Traffic
                             int v = 0;
                             if (r.ao.mat[Index(prevRow, col)] > 0)
                             {
-                                int myTrack = cp.auxConflicts.GetVTrack(pos == 0 ? hl : pending[pos - 1], pending[pos]);
+                                int myTrack = cp.auxConflicts.GetVTrack(pos == 0 ? lastHeld : pending[pos - 1], pending[pos]);
                                 if (!tracksiteConflictions.Test(myTrack, r.vcpending[t]) && !cp.auxConflicts.TestTrackSite(r.ccar, myTrack, r.vcpending[t]))
                                     v |= mine ? 1 : 2;
                             }
@@ -2044,7 +2044,7 @@ namespace SimpleCore.Traffic
 
                             if (v != 0 && t > 0)
                             {
-                                int myEdge = cp.auxConflicts.GetVTrack(pos == 0 ? hl : pending[pos - 1], pending[pos]);
+                                int myEdge = cp.auxConflicts.GetVTrack(pos == 0 ? lastHeld : pending[pos - 1], pending[pos]);
                                 int theirEdge = cp.auxConflicts.GetVTrack(r.vcpending[t], r.vcpending[t - 1]);
                                 if (tracktrackConflictions.Test(myEdge, theirEdge) || cp.auxConflicts.TestTrackTrack(r.ccar, myEdge, theirEdge))
                                     v |= 8;
@@ -2127,7 +2127,7 @@ namespace SimpleCore.Traffic
 
                     // Deferred so that every pair is filled before any pair is propagated; runs in
                     // the first parallel batch.
-                    acts1.Enqueue(() =>
+                    propagateActions.Enqueue(() =>
                     {
                         // Backward breadth-first search. A cell's upper neighbour is marked when
                         // this car may step into the cell, and its left neighbour when the other
@@ -2199,7 +2199,7 @@ namespace SimpleCore.Traffic
                     // Deferred apply step: reached cells join the plan and all others leave it;
                     // 251 keeps every bit except 4. The cell at both cars' current positions must
                     // stay in the plan, and clearing it throws.
-                    acts2.Enqueue(() =>
+                    applyActions.Enqueue(() =>
                     {
                         for (int ms = 0, wRow = r.si; ms <= pending.Length; ms++, wRow = wRow + 1 & AoMsk)
                         {
@@ -2228,12 +2228,13 @@ namespace SimpleCore.Traffic
 
                 // Exceptions from these actions reach whoever awaits the task, wrapped in an
                 // AggregateException.
-                Parallel.ForEach(acts1, act => act());
+                Parallel.ForEach(propagateActions, act => act());
 
                 // For bad pairs, gsync is raised so that TryLock attempts in progress see stale
                 // data. The held-position corner must still be reachable, or an
                 // EscapeConflictionException proposes an escape plan. The orders are then
-                // forbidden, and TryLock refuses with "AO-forbidden" until acts2 clears the flag.
+                // forbidden, and TryLock refuses with "AO-forbidden" until applyActions clears the
+                // flag.
                 if (badpair.Any())
                 {
                     lock (syncTrafficSequence)
@@ -2289,7 +2290,7 @@ namespace SimpleCore.Traffic
                 }
                 car.status.st_site = pending[st];
                 // The new plans take effect only here, after every check has passed.
-                Parallel.ForEach(acts2, act => act());
+                Parallel.ForEach(applyActions, act => act());
                 Console.WriteLine(string.Format("> Forecast precompute traffic{0}, time={1}ms", multicar, (double)(G.watch.ElapsedTicks - tic) / Stopwatch.Frequency * 1000d));
             });
         }
