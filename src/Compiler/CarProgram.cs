@@ -503,14 +503,12 @@ namespace SimpleCore.Compiler
                         if( TrafficControl.accessOrders.TryGetValue( key, out var ao ) ) {
                             var nmat = aomap[ c.id ].mat;
                             // The matrix is 1024 by 1024, with the row taken from the lower-id
-                            // car. Example: this car id 3 and other id 7 (mine true), my = 5 and other
-                            // = 9 give 5 * 1024 + 9 = 5129.
-                            int matIndex( int my, int other ) => !mine ? other * TrafficControl.AoSZ + my : my * TrafficControl.AoSZ + other;
+                            // car, as TrafficControl.MatIndex lays it out.
                             // si belongs to the lower-id car. Indices walk backwards through the
                             // held locks and wrap through & 1023, so 0 steps to 1023.
                             for( int i = 0, ix = mine ? ao.si : ao.sj ; i < car.status.holdingLocks.Length; i++ ) {
                                 for( int j = 0, jx = mine ? ao.sj : ao.si ; j < c.status.holdingLocks.Length; j++ ) {
-                                    if( ( nmat[ matIndex( ix, jx ) ] & 4 ) == 0 ) {
+                                    if( ( nmat[ TrafficControl.MatIndex( ix, jx, mine ) ] & 4 ) == 0 ) {
                                         throw new Exception( $"Internal state inconsistent after forecast, try again later." );
                                     }
                                     jx = ( jx - 1 ) & TrafficControl.AoMsk;

@@ -189,7 +189,7 @@ namespace SimpleCore.Traffic
         /// in the row. For car 2 at position 5 and car 9 at position 7, car 2 passes (5, 7, true)
         /// and car 9 passes (7, 5, false); both give 5 * 1024 + 7 = 5127.
         /// </summary>
-        private static int MatIndex(int my, int other, bool mineFirst)
+        internal static int MatIndex(int my, int other, bool mineFirst)
         {
             return mineFirst ? my * AoSZ + other : other * AoSZ + my;
         }
